@@ -1,0 +1,40 @@
+using System.IO;
+using UnityEngine;
+using common;
+
+public class DlcDiskIndex : DlcIndex
+{
+	public DlcDiskIndex(string downloadDir, string gameVersion) : base(string.Empty, downloadDir, gameVersion)
+	{
+		CheckAll();
+	}
+
+    protected override string cIndexPrefix { get { return "dlc_index_mixed_"; } }
+
+	private void CheckAll()
+	{
+		string path = downloadDir + "/" + cIndexId;
+		try
+		{
+			if (File.Exists(path))
+			{
+				string s = File.ReadAllText(path);
+				indexId = int.Parse(s);
+				path = downloadDir + "/" + cIndex;
+				if (File.Exists(path))
+				{
+					string json = File.ReadAllText(path);
+					SetIndex(json);
+					SetState(State.NoUpdate);
+				}
+			}
+		}
+		finally
+		{
+			SetState(State.NoUpdate);
+		}
+	}
+
+	protected override void CheckIndexId() { }
+	protected override void CheckIndex() { }
+}
