@@ -573,8 +573,7 @@ public abstract class DlcIndex
                 }
                 newIndex.bundles.Add(b.name, b);
             }
-            // _IndexFiles is not called here, so file lookups depend on it being run elsewhere
-            // before use.
+            newIndex._IndexFiles();
             index = newIndex;
             SetState(State.UpdateBundle);
 

@@ -5,7 +5,7 @@ namespace common
     /// <summary>
     /// T must be the deriving class itself, as in Chartboost : SdkInstance&lt;Chartboost&gt;.
     /// </summary>
-    public class SdkInstance<T> : common.InstanceTemplate<T> where T : SdkInstance<T>
+    public class SdkInstance<T> : InstanceTemplate<T> where T : SdkInstance<T>
     {
         /// <summary>
         /// Does nothing by default; each SDK overrides it with its own startup.

@@ -74,11 +74,11 @@ public class Auth
 		pendingActions.Clear ();
 	}
 
-	public void PerformAuthorizedAction(Action action, bool renewAuth = false)
+	public void PerformAuthorizedAction(Action action, bool renewAuth = false, bool unbreakable = true)
 	{		
 		pendingActions.Add (action);
 
-		common.CommonApplication.ExecuteUnbreakableIf(() => {
+		common.CommonApplication.ExecuteIf(unbreakable, () => {
 			return authorizedOnce;
 		}, () => {
 			

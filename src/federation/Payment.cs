@@ -36,7 +36,7 @@ namespace federation {
 		}
 
 		public enum OrderStatus {
-			New,
+			Success,
 			Error
 		}
 
@@ -54,7 +54,7 @@ namespace federation {
 					if (status == WebExceptionStatus.Success && code == HttpStatusCode.OK) {
 						JSONNode orderId = payload[func_order_id];
 						JSONNode notifyUrl = payload["notify_url"];
-						complete((string)orderId, (string)notifyUrl, OrderStatus.New);
+						complete((string)orderId, (string)notifyUrl, OrderStatus.Success);
 					} else {
 						complete(string.Empty, string.Empty, OrderStatus.Error);
 					}

@@ -1,0 +1,19 @@
+// Stand-in for the Unity.IO.Compression plug-in: hands on to System.IO.Compression.
+using System.IO;
+
+namespace Unity.IO.Compression
+{
+    public enum CompressionMode
+    {
+        Decompress = 0,
+        Compress = 1
+    }
+
+    public class DeflateStream : System.IO.Compression.DeflateStream
+    {
+        public DeflateStream(Stream stream, CompressionMode mode)
+            : base(stream, (System.IO.Compression.CompressionMode)mode)
+        {
+        }
+    }
+}
