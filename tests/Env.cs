@@ -16,7 +16,7 @@ public static class Env
 {
     public static readonly string root = Path.Combine(Path.GetTempPath(), "velrerex-tests-" + Guid.NewGuid().ToString("N"));
     public static readonly Backend server;
-    static bool fedStarted;
+    public static readonly System.Collections.Generic.List<string> errorsPosted = new System.Collections.Generic.List<string>();
 
     static Env()
     {
@@ -38,13 +38,20 @@ public static class Env
     /// <summary>Federation started and authorised, with every service module.</summary>
     public static void Fed()
     {
-        if (!fedStarted)
+        server.fail = null;
+        if (!federation.Fed.hasInstance || !federation.Fed.instance.isInitialized)
         {
-            fedStarted = true;
-            federation.Fed.instance.Init(BuildEnv.clientId, null, null, typeof(Payment), typeof(Translation), typeof(Redeem), typeof(Tracking));
+            StartFed(null);
         }
         var auth = typeof(Fed).GetField("auth", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
         Assert.True(Run(() => federation.Fed.instance.isInitialized && ((Auth)auth.GetValue(federation.Fed.instance)).authorized));
+    }
+
+    /// <summary>A fresh start of federation, as a game's boot does it.</summary>
+    public static void StartFed(Action onFailed)
+    {
+        federation.Fed.DestoryInstance();
+        federation.Fed.instance.Init(BuildEnv.clientId, onFailed, errorsPosted.Add, typeof(Payment), typeof(Translation), typeof(Redeem), typeof(Tracking));
     }
 
     public static bool Run(Func<bool> condition, float seconds = 15f, float advance = 0f)
