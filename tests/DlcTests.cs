@@ -59,7 +59,7 @@ public class DlcTests
             Bundle("More_OnDemand.pack", 1, 4000),
             Bundle("Bin[s1]_Mandatory.pack", 0, 10),
             Bundle("Bin[s2]_Mandatory.pack", 0, 20),
-            Bundle("Bin_Mandatory.pack", 0, 30))));
+            Bundle("Bin_Mandatory.pack", 0, 30)));
         File.WriteAllText(Path.Combine(host, "dlc_index_bin_s1"), Index("0.0.1",
             Bundle("Bin[s1]_Mandatory.pack", 0, 11), Bundle("Bin[s2]_Mandatory.pack", 0, 21), Bundle("Bin_Mandatory.pack", 0, 31)));
         // The host's Bin pack no longer matches the hash the index lists.
