@@ -16,7 +16,21 @@ public class Toast : MonoBehaviour
 	private State state;
 
 	public static void Show(string msg, bool keep=false) {
-		
+		// The root holds the panel (Image and Toast), which holds the Text; the fade-out destroys
+		// the root.
+		var root = new GameObject("Toast");
+		var panel = new GameObject("ToastPanel");
+		panel.transform.parent = root.transform;
+		var label = new GameObject("ToastText");
+		label.transform.parent = panel.transform;
+		label.AddComponent<Text>().text = msg;
+		panel.AddComponent<Image>().color = new Color(0f, 0f, 0f, 1f);
+		var toast = panel.AddComponent<Toast>();
+		toast.keep = keep;
+		toast.minAlpha = 0f;
+		toast.maxAlpha = 0.8f;
+		toast.fadeSpeed = 3f;
+		toast.showTime = 2f;
 	}
 
 	void Awake() {
