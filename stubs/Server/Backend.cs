@@ -36,6 +36,8 @@ namespace StandIn
         public string packageName = "net.velrerex.client";
         /// <summary>The folder the DLC file host serves.</summary>
         public string dlcRoot;
+        /// <summary>Set by a test: the notify URL new orders name (null: the payment host's).</summary>
+        public string notifyUrl;
         /// <summary>Set by a test: a status to answer instead of the real one (0 answers normally).</summary>
         public Func<Request, int> fail;
 
@@ -197,7 +199,7 @@ namespace StandIn
                 {
                     var order = new Order { id = "o" + (nextOrder++), item = req.Param("item_id"), user = session.user, createTime = DateTimeOffset.UtcNow.ToUnixTimeSeconds() };
                     orders.Add(order);
-                    return Ok(new { order_id = order.id, notify_url = "http://" + location + "-payment" + domain + "/notify/" });
+                    return Ok(new { order_id = order.id, notify_url = notifyUrl ?? "http://" + location + "-payment" + domain + "/notify/" });
                 }
                 if (func == "order_pending_list")
                 {
