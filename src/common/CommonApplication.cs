@@ -28,8 +28,23 @@ namespace common
         private static readonly List<KeyValuePair<Action<object>, object>> mainThreadTasks = new List<KeyValuePair<Action<object>, object>>();
         private static readonly List<Wait> waits = new List<Wait>();
 
-        public static event Action onAppUpdate;
-        public static event Action<bool> onAppPause;
+        private static Action onAppUpdate_;
+        private static Action<bool> onAppPause_;
+
+        /// <summary>
+        /// Raised by every update; subscribing makes the application's GameObject.
+        /// </summary>
+        public static event Action onAppUpdate
+        {
+            add { var app = instance; onAppUpdate_ += value; }
+            remove { onAppUpdate_ -= value; }
+        }
+
+        public static event Action<bool> onAppPause
+        {
+            add { var app = instance; onAppPause_ += value; }
+            remove { onAppPause_ -= value; }
+        }
 
         private static CommonApplication instance
         {
@@ -182,9 +197,9 @@ namespace common
                 }
             }
 
-            if (onAppUpdate != null)
+            if (onAppUpdate_ != null)
             {
-                onAppUpdate();
+                onAppUpdate_();
             }
         }
 
@@ -198,9 +213,9 @@ namespace common
 
         void OnApplicationPause(bool pauseStatus)
         {
-            if (onAppPause != null)
+            if (onAppPause_ != null)
             {
-                onAppPause(pauseStatus);
+                onAppPause_(pauseStatus);
             }
         }
     }

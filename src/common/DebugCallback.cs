@@ -34,6 +34,8 @@ namespace common
         {
 
             logWillSendThreaded = logWillSendWithMetaThreaded;
+            Application.logMessageReceivedThreaded -= Logging;
+            Application.logMessageReceivedThreaded += Logging;
         }
 
         static void Logging(string msg, string stackTrace, LogType type)
@@ -41,21 +43,32 @@ namespace common
             switch (type)
             {
                 case LogType.Exception:
-
+                    logToFile.LogError(msg + "\n" + stackTrace);
+                    Console.instance.LogError(msg);
+                    var time = DateTime.Now;
+                    CommonApplication.PerformTaskOnMainThread(_ =>
+                    {
+                        CommonApplication.StartCoroutine(SendMailToDev(msg, stackTrace, time), null);
+                    }, null);
                     break;
 
                 case LogType.Assert:
-
+                    logToFile.LogError(msg);
+                    Console.instance.LogError(msg);
                     break;
 
                 case LogType.Error:
-
+                    logToFile.LogError(msg);
+                    Console.instance.LogError(msg);
                     break;
 
                 case LogType.Log:
+                    logToFile.Log(msg);
+                    Console.instance.Log(msg);
                     break;
                 case LogType.Warning:
-
+                    logToFile.LogWarning(msg);
+                    Console.instance.LogWarning(msg);
                     break;
 
             }
@@ -145,6 +158,11 @@ namespace common
             }
 
             Uri r = new Uri("https://203.0.113.10:8101/CrashReport");
+            string crashReportUrl = Utils.GetConfigFromManifest("velrerex.debug.crash_report_url");
+            if (!string.IsNullOrEmpty(crashReportUrl))
+            {
+                r = new Uri(crashReportUrl);
+            }
             // The response is ignored and the coroutine does not wait on the request, so a failed
             // send goes unnoticed and the trace stays marked as sent.
             federation.WebRequest2.Post(r, null, form,

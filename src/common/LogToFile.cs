@@ -49,6 +49,15 @@ namespace common {
 		}
 
 		public LogToFile(string name){
+			Directory.CreateDirectory(dir);
+			path = Path.Combine(dir, name + ".log");
+			writer = new FileStream(path, FileMode.Create, FileAccess.ReadWrite, FileShare.Read);
+			logs1 = new StringBuilder(kLogInitSize);
+			logs2 = new StringBuilder(kLogInitSize);
+			logs = logs1;
+			var thread = new Thread(WriteThread);
+			thread.IsBackground = true;
+			thread.Start();
 		}
         
 		[System.Diagnostics.Conditional("LOG_TO_FILE")]
