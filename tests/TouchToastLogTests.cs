@@ -191,6 +191,7 @@ public class TouchToastLogTests
     [Fact]
     public void ConsoleCutsTheOldestPartPastItsSize()
     {
+        DebugCallback.StartLogging();
         for (int i = 0; i < 200; i++) Debug.Log(("L" + i.ToString("000")).PadRight(99, 'x'));
         string output = Console.instance.output;
         Assert.InRange(output.Length, 10000, 15360 + 101);
