@@ -27,7 +27,7 @@ public class PurchasingTests
 
     static bool Tracked(string action, string orderId)
     {
-        lock (Env.server.received) return Env.server.logs.Any(l => l.Contains("\"action\":\"" + action + "\"") && l.Contains("\"order_id\":\"" + orderId + "\""));
+        return Env.server.logs.Any(l => l.Contains("\"action\":\"" + action + "\"") && l.Contains("\"order_id\":\"" + orderId + "\""));
     }
 
     static string Purchase(IStore store, Biller biller, string id)

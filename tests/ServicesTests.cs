@@ -13,7 +13,7 @@ public class ServicesTests
 
     static List<JSONNode> Logs(string eventId)
     {
-        lock (Env.server.received) return Env.server.logs.Select(l => JSON.Parse(l)).Where(l => l["_event_id"].Value == eventId).ToList();
+        return Env.server.logs.Select(l => JSON.Parse(l)).Where(l => l["_event_id"].Value == eventId).ToList();
     }
 
     static void Clean()

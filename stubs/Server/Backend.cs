@@ -41,9 +41,14 @@ namespace StandIn
         /// <summary>Set by a test: a status to answer instead of the real one (0 answers normally).</summary>
         public Func<Request, int> fail;
 
-        public readonly List<Request> received = new List<Request>();
-        public readonly List<string> logs = new List<string>();
-        public readonly List<Order> orders = new List<Order>();
+        readonly List<Request> received_ = new List<Request>();
+        readonly List<string> logs_ = new List<string>();
+        readonly List<Order> orders_ = new List<Order>();
+
+        /// <summary>Copies, safe to read while requests come in: every request, the tracking logs, the orders.</summary>
+        public List<Request> received { get { lock (sync) return new List<Request>(received_); } }
+        public List<string> logs { get { lock (sync) return new List<string>(logs_); } }
+        public List<Order> orders { get { lock (sync) return new List<Order>(orders_); } }
         public readonly HashSet<string> redeemCodes = new HashSet<string> { "WELCOME" };
         public readonly List<string> redeemed = new List<string>();
 
@@ -63,12 +68,12 @@ namespace StandIn
         /// <summary>The requests received so far whose path ends with the given function.</summary>
         public List<Request> Received(string func)
         {
-            lock (sync) return received.Where(r => r.path.TrimEnd('/').EndsWith("/" + func)).ToList();
+            lock (sync) return received_.Where(r => r.path.TrimEnd('/').EndsWith("/" + func)).ToList();
         }
 
         Response Handle(Request req)
         {
-            lock (sync) received.Add(req);
+            lock (sync) received_.Add(req);
             Console.WriteLine("stand-in server: {0} http://{1}{2}", req.method, req.host, req.path);
             int forced = fail == null ? 0 : fail(req);
             if (forced != 0) return Response.Json(forced, "{\"error\":\"forced by the run\"}");
@@ -175,7 +180,7 @@ namespace StandIn
                 using (var doc = JsonDocument.Parse(pack ?? string.Empty))
                 {
                     count = doc.RootElement.GetArrayLength();
-                    lock (sync) foreach (var e in doc.RootElement.EnumerateArray()) logs.Add(e.GetRawText());
+                    lock (sync) foreach (var e in doc.RootElement.EnumerateArray()) logs_.Add(e.GetRawText());
                 }
             }
             catch (Exception)
@@ -198,18 +203,18 @@ namespace StandIn
                 if (func == "order_id")
                 {
                     var order = new Order { id = "o" + (nextOrder++), item = req.Param("item_id"), user = session.user, createTime = DateTimeOffset.UtcNow.ToUnixTimeSeconds() };
-                    orders.Add(order);
+                    orders_.Add(order);
                     return Ok(new { order_id = order.id, notify_url = notifyUrl ?? "http://" + location + "-payment" + domain + "/notify/" });
                 }
                 if (func == "order_pending_list")
                 {
-                    var open = orders.Where(o => o.user == session.user && !o.cancelled)
+                    var open = orders_.Where(o => o.user == session.user && !o.cancelled)
                         .Select(o => new { order_id = o.id, item_id = o.item, create_time = o.createTime });
                     return Ok(new { orders = open.ToArray() });
                 }
                 if (func == "order_cancel")
                 {
-                    var order = orders.FirstOrDefault(o => o.id == req.Param("order_id") && o.user == session.user && !o.cancelled);
+                    var order = orders_.FirstOrDefault(o => o.id == req.Param("order_id") && o.user == session.user && !o.cancelled);
                     if (order == null) return Response.Json(404, "{\"error\":\"no such open order\"}");
                     order.cancelled = true;
                     return Ok(new { cancelled = order.id });
@@ -241,8 +246,8 @@ namespace StandIn
         {
             lock (sync)
             {
-                var counts = received.GroupBy(r => r.host + r.path).ToDictionary(g => g.Key, g => g.Count());
-                return Ok(new { requests = counts, logs = logs.Select(l => JsonDocument.Parse(l).RootElement).ToArray(), orders = orders.Count, redeemed = redeemed });
+                var counts = received_.GroupBy(r => r.host + r.path).ToDictionary(g => g.Key, g => g.Count());
+                return Ok(new { requests = counts, logs = logs_.Select(l => JsonDocument.Parse(l).RootElement).ToArray(), orders = orders_.Count, redeemed = redeemed });
             }
         }
 

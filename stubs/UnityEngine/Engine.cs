@@ -58,7 +58,11 @@ namespace UnityEngine
         {
             string text = exception.GetType().Name + ": " + exception.Message;
             System.Console.Error.WriteLine(text);
-            Application.RaiseLog(text, exception.StackTrace ?? string.Empty, LogType.Exception);
+            // The script's own frames, as the engine reports them: not the reflection that called it.
+            var frames = (exception.StackTrace ?? string.Empty).Split('\n').ToList();
+            while (frames.Count > 1 && (frames[frames.Count - 1].Contains(" System.Reflection.") || frames[frames.Count - 1].Contains(" System.RuntimeMethodHandle.") || frames[frames.Count - 1].Contains("InvokeStub_")))
+                frames.RemoveAt(frames.Count - 1);
+            Application.RaiseLog(text, string.Join("\n", frames), LogType.Exception);
         }
 
         static void Write(LogType type, object message)
