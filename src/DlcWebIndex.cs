@@ -60,9 +60,9 @@ public class DlcWebIndex : DlcIndex
 		var op = downloader.op;
 		if (!op.isDone) return false;
 		downloader = null;
-		lastDownloadError = op.success;
 		if (op.success != DlcDownloader.Error.Downloaded)
 		{
+			lastDownloadError = op.success;
 			SetState(State.Error);
 			return false;
 		}

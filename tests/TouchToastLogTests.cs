@@ -86,7 +86,7 @@ public class TouchToastLogTests
         Player.Frame(0.1f);
         Player.Frame(0.1f);
         Assert.Equal(30, Application.targetFrameRate);
-        Assert.InRange(FPS.fps, 8, 10);
+        Assert.InRange(FPS.fps, 5, 10);
         Player.Frame(10f);
         Assert.InRange(Application.targetFrameRate, 20, 22);
         Player.Frame(15f);

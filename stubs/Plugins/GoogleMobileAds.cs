@@ -48,15 +48,12 @@ namespace GoogleMobileAds.Api
 
     public class AdRequest
     {
-        public readonly List<MediationExtras> mediationExtras = new List<MediationExtras>();
-
         public class Builder
         {
             readonly AdRequest request = new AdRequest();
 
             public Builder AddMediationExtras(MediationExtras extras)
             {
-                request.mediationExtras.Add(extras);
                 return this;
             }
 

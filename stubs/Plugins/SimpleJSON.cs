@@ -22,9 +22,7 @@ namespace SimpleJSON
         public ulong AsUlong { get { ulong v; return ulong.TryParse(Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out v) ? v : 0UL; } }
         public float AsFloat { get { return (float)AsDouble; } }
         public double AsDouble { get { double v; return double.TryParse(Value, NumberStyles.Float, CultureInfo.InvariantCulture, out v) ? v : 0.0; } }
-        public bool AsBool { get { bool v; return bool.TryParse(Value, out v) ? v : AsInt != 0; } }
         public JSONArray AsArray { get { return this as JSONArray; } }
-        public JSONClass AsObject { get { return this as JSONClass; } }
 
         public virtual void Add(string key, JSONNode item) { }
         public virtual void Add(JSONNode item) { Add(null, item); }
@@ -173,7 +171,6 @@ namespace SimpleJSON
         public JSONData(long value) : this(value.ToString(CultureInfo.InvariantCulture), false) { }
         public JSONData(ulong value) : this(value.ToString(CultureInfo.InvariantCulture), false) { }
         public JSONData(float value) : this(value.ToString("R", CultureInfo.InvariantCulture), false) { }
-        public JSONData(double value) : this(value.ToString("R", CultureInfo.InvariantCulture), false) { }
         public JSONData(bool value) : this(value ? "true" : "false", false) { }
 
         internal JSONData(string value, bool quoted) { this.value = value; this.quoted = quoted; }

@@ -13,7 +13,7 @@ namespace UnityEngine
         public AndroidJavaException(string message) : base(message) { }
     }
 
-    public class AndroidJavaObject : IDisposable
+    public class AndroidJavaObject
     {
         internal static readonly Dictionary<string, Type> classes = new Dictionary<string, Type>
         {
@@ -69,8 +69,6 @@ namespace UnityEngine
             if (f == null) throw new AndroidJavaException("java.lang.NoSuchFieldError: " + fieldName);
             return Convert<T>(f.GetValue(null));
         }
-
-        public void Dispose() { }
 
         object Invoke(object on, string methodName, object[] args)
         {

@@ -41,7 +41,6 @@ namespace UnityEngine
     public static class Time
     {
         public static float deltaTime { get; internal set; }
-        public static int frameCount { get; internal set; }
         public static float realtimeSinceStartup { get { return (float)Player.now; } }
     }
 
@@ -125,12 +124,6 @@ namespace UnityEngine
                 Directory.CreateDirectory(Path.GetDirectoryName(path));
                 new XDocument(map).Save(path);
             }
-        }
-
-        /// <summary>Stand-in only: forgets the values in memory, as a restarted app does.</summary>
-        public static void Reload()
-        {
-            lock (typeof(PlayerPrefs)) values = null;
         }
     }
 

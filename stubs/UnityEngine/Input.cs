@@ -21,7 +21,6 @@ namespace UnityEngine
 
     public struct Touch
     {
-        public int fingerId { get; set; }
         public Vector2 position { get; set; }
         public float deltaTime { get; set; }
         public int tapCount { get; set; }

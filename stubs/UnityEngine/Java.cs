@@ -58,7 +58,6 @@ namespace UnityEngine.Java
         readonly string path;
         public File(string path) { this.path = path; }
         public string getAbsolutePath() { return Path.GetFullPath(path); }
-        public string getPath() { return path; }
     }
 
     public class Environment
