@@ -226,9 +226,16 @@ public class DlcTests
     {
         string dir = NewDir();
         var index = Ready(dir);
-        var mount = Process.Start("mount", "-t tmpfs -o size=1m tmpfs " + dir);
-        mount.WaitForExit();
-        if (mount.ExitCode != 0) return;   // no tmpfs here: the short disk can't be made
+        try
+        {
+            var mount = Process.Start("mount", "-t tmpfs -o size=1m tmpfs " + dir);
+            mount.WaitForExit();
+            if (mount.ExitCode != 0) return;
+        }
+        catch (System.ComponentModel.Win32Exception)
+        {
+            return;   // no tmpfs here: the short disk can't be made
+        }
         try
         {
             DlcDownloader.AsyncOperation op;
