@@ -17,11 +17,6 @@ namespace common
 
         public DateTime utc { get; private set; }
 
-        public long timeStamp
-        {
-            get { return (long)(utc - origin).TotalSeconds; }
-        }
-
         public MyTime(DateTime utc)
         {
             this.utc = utc;
@@ -39,16 +34,10 @@ namespace common
             }
             return null;
         }
-
-        public override string ToString()
-        {
-            return utc.ToString("R");
-        }
     }
 
     public enum Platform
     {
         Android,
-        iOS,
     }
 }

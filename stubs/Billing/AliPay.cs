@@ -1,31 +1,7 @@
-// Stand-in for the AliPay SDK. No payment service is reached: a payment answers unpaid
-// (Failed) unless a test's own call sets the next result.
-using System;
-using System.Collections.Generic;
-
+// Stand-in for the AliPay SDK (see PaySdk): answers unpaid unless a test sets the result.
 namespace common
 {
-    public class AliPay : InstanceTemplate<AliPay>
+    public class AliPay : PaySdk<AliPay>
     {
-        public enum PayResult
-        {
-            Success,
-            Cancelled,
-            Failed
-        }
-
-        /// <summary>Set by a test for the next payment only.</summary>
-        public PayResult nextPayResult = PayResult.Failed;
-
-        /// <summary>The order ids paid for, in order.</summary>
-        public readonly List<string> orders = new List<string>();
-
-        public void Pay(string orderId, string description, float price, Action<PayResult, string> complete)
-        {
-            orders.Add(orderId);
-            var result = nextPayResult;
-            nextPayResult = PayResult.Failed;
-            complete(result, result == PayResult.Failed ? "unpaid" : result.ToString());
-        }
     }
 }

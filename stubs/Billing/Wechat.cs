@@ -1,31 +1,7 @@
-// Stand-in for the Wechat Pay SDK. No payment service is reached: a payment answers unpaid
-// (Failed) unless a test's own call sets the next result.
-using System;
-using System.Collections.Generic;
-
+// Stand-in for the Wechat Pay SDK (see PaySdk): answers unpaid unless a test sets the result.
 namespace common
 {
-    public class Wechat : InstanceTemplate<Wechat>
+    public class Wechat : PaySdk<Wechat>
     {
-        public enum PayResult
-        {
-            Success,
-            Cancelled,
-            Failed
-        }
-
-        /// <summary>Set by a test for the next payment only.</summary>
-        public PayResult nextPayResult = PayResult.Failed;
-
-        /// <summary>The order ids paid for, in order.</summary>
-        public readonly List<string> orders = new List<string>();
-
-        public void Pay(string orderId, string description, float price, Action<PayResult, string> complete)
-        {
-            orders.Add(orderId);
-            var result = nextPayResult;
-            nextPayResult = PayResult.Failed;
-            complete(result, result == PayResult.Failed ? "unpaid" : result.ToString());
-        }
     }
 }

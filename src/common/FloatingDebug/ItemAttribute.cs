@@ -14,15 +14,8 @@ namespace common.FloatingDebug
             MoreButtons
         }
 
-        public string group { get; private set; }
-        public string name { get; private set; }
-        public Type type { get; private set; }
-
         public ItemAttribute(string group, string name, Type type = Type.Normal)
         {
-            this.group = group;
-            this.name = name;
-            this.type = type;
         }
     }
 }
