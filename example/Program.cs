@@ -1,7 +1,7 @@
 // The host's part: what Unity and a game's boot do before these scripts run. It sets up the
 // player, starts federation with the service modules, tracks one event, runs frames until the
 // client is authorised (or has failed) and prints what the server stand-in acknowledged.
-// HTTP goes through the proxy named by http_proxy (the server stand-in; see run.sh).
+// HTTP goes through the proxy named by http_proxy and https_proxy (the server stand-in; see run.sh).
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -9,4 +9,4 @@ dotnet stubs/Server/bin/Debug/net10.0/Server.dll "$PORT" &
 SERVER=$!
 trap 'kill $SERVER' EXIT
 sleep 1
-http_proxy=http://127.0.0.1:$PORT dotnet example/bin/Debug/net10.0/Example.dll "${1:-$(mktemp -d)}"
+http_proxy=http://127.0.0.1:$PORT https_proxy=http://127.0.0.1:$PORT dotnet example/bin/Debug/net10.0/Example.dll "${1:-$(mktemp -d)}"

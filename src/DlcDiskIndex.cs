@@ -4,7 +4,7 @@ using common;
 
 public class DlcDiskIndex : DlcIndex
 {
-	public DlcDiskIndex(string downloadDir, string gameVersion, DlcIndex.NotifyBundleFileUpdated notifyFileUpdated = null) : base(string.Empty, downloadDir, gameVersion, null, notifyFileUpdated)
+	public DlcDiskIndex(string downloadDir, string gameVersion, string serverVer, DlcIndex.NotifyBundleFileUpdated notifyFileUpdated) : base(string.Empty, downloadDir, gameVersion, serverVer, notifyFileUpdated)
 	{
 		CheckAll();
 	}

@@ -19,12 +19,13 @@ public class Toast : MonoBehaviour
 		// The root holds the panel (Image and Toast), which holds the Text; the fade-out destroys
 		// the root.
 		var root = new GameObject("Toast");
+		root.AddComponent<Canvas>().renderMode = RenderMode.ScreenSpaceOverlay;
 		var panel = new GameObject("ToastPanel");
 		panel.transform.parent = root.transform;
 		var label = new GameObject("ToastText");
 		label.transform.parent = panel.transform;
 		label.AddComponent<Text>().text = msg;
-		panel.AddComponent<Image>().color = new Color(0f, 0f, 0f, 1f);
+		panel.AddComponent<Image>();
 		var toast = panel.AddComponent<Toast>();
 		toast.keep = keep;
 		toast.minAlpha = 0f;

@@ -186,8 +186,12 @@ public class DlcTests
 
         // Offline, the saved index is read back and files are found by any name, in any case.
         var reported = new List<DlcIndex.BundleFile>();
-        var disk = new DlcDiskIndex(dir, "1.0.0", (f, old) => reported.Add(f));
+        var disk = new DlcDiskIndex(dir, "1.0.0", "s1", (f, old) => reported.Add(f));
         Assert.True(disk.isReady);
+        Assert.True(disk.hasRequiredBundles);
+        Assert.Equal(bin.name, disk.GetBundleFileInfo("BIN[S1]_MANDATORY.PACK.F0").name);
+        Assert.True(disk.GetBundleFileToLoad("_LuaRoot_Mandatory.pack.F1").downloaded);
+        Assert.Null(new DlcDiskIndex(dir, "1.0.0", "s9", null).GetBundleInfo("Bin_Mandatory.pack"));
         var extra = disk.GetBundleFileInfo("ALIAS0EXTRA_ONDEMAND.PACK");
         Assert.Equal("extra_ondemand.pack.f0", extra.names[0]);
         Assert.Same(extra, disk.GetBundleFileToLoad("Extra_OnDemand.pack.F0"));

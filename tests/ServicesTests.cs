@@ -81,7 +81,7 @@ public class ServicesTests
     }
 
     [Fact]
-    public void UnauthorizedTrackingKeepsThePackWhenItsFixedAddressFails()
+    public void UnauthorizedTrackingPostsDirectlyAndKeepsThePackOnFailure()
     {
         Env.Meta("velrerex.federation.tracking.unauthorized", "1");
         try
@@ -89,15 +89,25 @@ public class ServicesTests
             Env.StartFed(null);
             Env.Fed();
             Clean();
-            int reports = Env.server.Received("fed_error").Count;
-            Fed.instance.Tracking_Critical("direct", new Dictionary<string, string>());
-            Assert.True(Env.Run(() => Env.server.Received("fed_error").Count > reports));
-            Assert.Contains("tracking-beta.example", Env.server.Received("fed_error").Last().form["url"]);
+            Fed.instance.Tracking_Critical("direct1", new Dictionary<string, string>());
+            Fed.instance.Tracking_Critical("direct2", new Dictionary<string, string>());
+            Assert.True(Env.Run(() => Logs("direct1").Count == 1 && Logs("direct2").Count == 1 && Directory.GetFiles(trackingDir).Length == 0));
+            var upload = Env.server.Received("log_direct").Last();
+            Assert.Equal("us-tracking-beta.example", upload.host);
+            Assert.Equal("Anonymous:" + common.Device.uuid, upload.headers["user"]);
+            Assert.Equal(BuildEnv.clientId, upload.headers["client_id"]);
+            Assert.Equal("<CONNECTION_KEY>", upload.headers["connection_key"]);
+
+            Env.server.fail = req => req.path == "/log_direct" ? 503 : 0;
+            Fed.instance.Tracking_Critical("direct3", new Dictionary<string, string>());
+            Assert.True(Env.Run(() => Env.server.Received("log_direct").Any(r => r.form["logs"].Contains("direct3"))));
+            Env.Frames(2);
             Assert.Single(Directory.GetFiles(trackingDir));
-            Assert.Empty(Logs("direct"));
+            Assert.Empty(Logs("direct3"));
         }
         finally
         {
+            Env.server.fail = null;
             Env.Meta("velrerex.federation.tracking.unauthorized", "0");
             Clean();
             Env.StartFed(null);
@@ -140,6 +150,13 @@ public class ServicesTests
         Assert.True(Env.Run(() => orderId != null));
         Assert.Equal(Payment.OrderStatus.Error, status);
         Assert.Equal(string.Empty, orderId + notifyUrl);
+
+        // An error reply to the pending list answers false.
+        Env.server.fail = req => req.path == "/order_pending_list" ? 500 : 0;
+        bool? listed = null;
+        Fed.instance.Payment_GetPendingOrders((ok, list) => listed = ok);
+        Assert.True(Env.Run(() => listed != null));
+        Assert.False(listed.Value);
         Env.server.fail = null;
     }
 

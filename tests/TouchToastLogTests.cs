@@ -114,6 +114,7 @@ public class TouchToastLogTests
             Player.Frame(0.1f);
             var panel = GameObject.Find("ToastPanel");
             Assert.Equal("hello", panel.GetComponentInChildren<Text>().text);
+            Assert.Equal(RenderMode.ScreenSpaceOverlay, GameObject.Find("Toast").GetComponent<Canvas>().renderMode);
             var image = panel.GetComponent<Image>();
             float peak = 0;
             int frames = 0;

@@ -210,6 +210,7 @@ public static class WebRequest2
 				using (resp) {
 					Read(resp, result);
 				}
+				result.status = WebExceptionStatus.Success;
 			}
 		} catch (Exception e) {
 			result.status = WebExceptionStatus.UnknownError;

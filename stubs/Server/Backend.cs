@@ -82,6 +82,8 @@ namespace StandIn
             if (req.host == "dlc" + domain) return DlcFile(req);
             if (req.host == "crash" + domain) return Ok(new { received = req.files.Count + req.form.Count });
             if (req.host == "stand-in" + domain) return Summary();
+            // The fixed hosts of Tracking's upload without sign-in.
+            if (req.host.EndsWith("-tracking-beta.example") && req.path.Trim('/') == "log_direct") return TrackDirect(req);
             if (!req.host.EndsWith(domain) || req.host.IndexOf('-') < 0) return Response.Json(404, "{\"error\":\"unknown host\"}");
 
             string name = req.host.Substring(0, req.host.Length - domain.Length);

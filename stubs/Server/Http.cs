@@ -1,10 +1,15 @@
 // Stand-in for the game's servers (part 1): a small HTTP/1.1 server that also takes requests sent
-// to it as a proxy (absolute URIs), so it can answer by the request's host.
+// to it as a proxy (absolute URIs, and CONNECT tunnels served over TLS), so it can answer by the
+// request's host.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Authentication;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 
@@ -45,6 +50,8 @@ namespace StandIn
     {
         readonly TcpListener listener;
         readonly Func<Request, Response> handler;
+        /// <summary>Self-signed, made at start, for the tunnels of CONNECT.</summary>
+        readonly X509Certificate2 certificate;
         volatile bool running = true;
 
         public int port { get; private set; }
@@ -52,6 +59,11 @@ namespace StandIn
         public HttpServer(int port, Func<Request, Response> handler)
         {
             this.handler = handler;
+            using (var key = ECDsa.Create(ECCurve.NamedCurves.nistP256))
+            {
+                var request = new CertificateRequest("CN=stand-in", key, HashAlgorithmName.SHA256);
+                certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
+            }
             listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
             this.port = ((IPEndPoint)listener.LocalEndpoint).Port;
@@ -76,20 +88,30 @@ namespace StandIn
             {
                 try
                 {
-                    var stream = client.GetStream();
+                    Stream stream = client.GetStream();
                     var req = ReadRequest(stream);
                     if (req == null) return;
+                    if (req.method == "CONNECT")
+                    {
+                        // A tunnel: its one request comes over TLS and is answered by the tunnel's host.
+                        string tunnel = req.host;
+                        var established = Encoding.ASCII.GetBytes("HTTP/1.1 200 Connection established\r\n\r\n");
+                        stream.Write(established, 0, established.Length);
+                        var tls = new SslStream(stream);
+                        tls.AuthenticateAsServer(certificate);
+                        stream = tls;
+                        req = ReadRequest(stream);
+                        if (req == null) return;
+                        req.host = tunnel;
+                    }
                     req.remoteIp = ((IPEndPoint)client.Client.RemoteEndPoint).Address.ToString();
                     Response resp;
-                    if (req.method == "CONNECT") resp = Response.Json(502, "{\"error\":\"no tunnels here\"}");
-                    else
-                    {
-                        try { resp = handler(req); }
-                        catch (Exception e) { resp = Response.Json(500, "{\"error\":\"" + e.GetType().Name + "\"}"); }
-                    }
+                    try { resp = handler(req); }
+                    catch (Exception e) { resp = Response.Json(500, "{\"error\":\"" + e.GetType().Name + "\"}"); }
                     Write(stream, resp);
                 }
                 catch (IOException) { }
+                catch (AuthenticationException) { }
             }
         }
 
@@ -111,7 +133,7 @@ namespace StandIn
             if (string.IsNullOrEmpty(line)) return null;
             var parts = line.Split(' ');
             var req = new Request { method = parts[0] };
-            string target = parts[1];
+            string target = req.method == "CONNECT" ? "https://" + parts[1] + "/" : parts[1];
             while (!string.IsNullOrEmpty(line = ReadLine(s)))
             {
                 int i = line.IndexOf(':');

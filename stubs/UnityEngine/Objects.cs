@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine's object model: Object, GameObject, Component, Transform,
-// MonoBehaviour and ScriptableObject. Only the members the project's scripts call.
+// MonoBehaviour, ScriptableObject, Canvas and the UI's Image and Text. Only the members the
+// project's scripts call.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -181,6 +182,17 @@ namespace UnityEngine
         public bool MoveNext() { return keepWaiting; }
 
         public void Reset() { }
+    }
+
+    /// <summary>Draws the UI below it; only the render mode is kept.</summary>
+    public sealed class Canvas : Component
+    {
+        public RenderMode renderMode;
+    }
+
+    public enum RenderMode
+    {
+        ScreenSpaceOverlay = 0
     }
 
     public enum SendMessageOptions
