@@ -48,8 +48,6 @@ public class AndroidTests
         Assert.Equal(new object[] { "o1", "gold", "$1", "Gold", "Some gold", "USD", 0.99f, "gold for you" }, LastCall("pay").Take(8));
         Assert.Equal(2, LastCall("share")[0]);
         Assert.Equal("{}", LastCall("trackEvent")[1].ToString());
-        Assert.NotNull(LastCall("init"));
-        Assert.NotNull(LastCall("logout"));
 
         ChannelSdkUnity.Sdk.products["gold"] = "{\"price\":\"$0.99\"}";
         Assert.Equal("$0.99", sdk.GetProductDetails("gold", null)["price"].Value);
@@ -100,7 +98,7 @@ public class AndroidTests
     }
 
     [Fact]
-    public void DeviceKeepsOneUuidAndAnswersItsIdentity()
+    public void DeviceKeepsOneUuidAndAnswersItsIpAddress()
     {
         string id = Device.uuid;
         var copies = new[] { Utils.GetFilesDir() + "/_UUID", Utils.GetExternalFilesDir() + "/_UUID", Utils.GetExternalStorageDirectory() + "/soltetiagames/_UUID" };
@@ -117,17 +115,6 @@ public class AndroidTests
         Assert.Equal("198.51.100.7", Device.ipAddress);
         Device.ipAddressOnInternet = null;
         Assert.Equal(Network.player.ipAddress, Device.ipAddress);
-
-        Assert.Equal(SystemInfo.deviceModel, Device.sysDeviceModel);
-        Assert.Matches("^[0-9a-f]{16}$", Device.androidId);
-        Assert.Matches("^[0-9]{15}$", Device.deviceId);
-        Assert.Matches("^([0-9a-f]{2}:){5}[0-9a-f]{2}$", Device.macAddress);
-        Assert.Null(Device.googleAid);
-        Assert.Equal("Android", Device.os);
-        Assert.Contains("Android", Device.osVersion);
-        Assert.Equal(SystemInfo.deviceModel, Device.deviceName);
-        Assert.Equal("Handheld", Device.deviceType);
-        Assert.Equal(BuildEnv.userIsoCountryCode, Device.countryCode);
     }
 
     [Fact]

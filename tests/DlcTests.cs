@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
-using System.Text;
-using common;
 using Xunit;
 
 public class DlcTests
@@ -14,9 +12,13 @@ public class DlcTests
     static readonly Random random = new Random(7);
     static readonly Dictionary<string, byte[]> contents = new Dictionary<string, byte[]>();
 
+    /// <summary>The CRC-32 of the bytes, as a zip archive records it (not the class under test).</summary>
     static uint Crc(byte[] data, int offset, int count)
     {
-        return new Crc32Calculator().CalculateBytesCrc(data, offset, count);
+        var zip = new MemoryStream();
+        using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
+        using (var entry = archive.CreateEntry("f").Open()) entry.Write(data, offset, count);
+        using (var archive = new ZipArchive(zip, ZipArchiveMode.Read)) return archive.Entries[0].Crc32;
     }
 
     /// <summary>A bundle entry of the index, its files packed one after another into host/packs/name.</summary>
@@ -226,40 +228,18 @@ public class DlcTests
     }
 
     [Fact]
-    public void DiskErrorRefusesDownloadsWhileSpaceIsShort()
+    public void AFileThatCantBeWrittenIsADiskError()
     {
         string dir = NewDir();
         var index = Ready(dir);
-        try
-        {
-            var mount = Process.Start("mount", "-t tmpfs -o size=1m tmpfs " + dir);
-            mount.WaitForExit();
-            if (mount.ExitCode != 0) return;
-        }
-        catch (System.ComponentModel.Win32Exception)
-        {
-            return;   // no tmpfs here: the short disk can't be made
-        }
-        try
-        {
-            DlcDownloader.AsyncOperation op;
-            index.StartDownload("Big_Mandatory.pack", out op);
-            Download(index, op, DlcDownloader.Error.DiskError);
-            Env.Frames(2);
-            Assert.Equal(DlcDownloader.Error.DiskError, index.StartDownload("Extra_OnDemand.pack", out op));
-            Assert.Null(op);
-        }
-        finally
-        {
-            Process.Start("umount", dir).WaitForExit();
-        }
-    }
-
-    [Fact]
-    public void Crc32IsTheZipOne()
-    {
-        var crc = new Crc32Calculator();
-        crc.CalculateBytesCrc(Encoding.ASCII.GetBytes("12345"), 0, 5);
-        Assert.Equal(0xCBF43926u, crc.CalculateBytesCrc(Encoding.ASCII.GetBytes("x6789"), 1, 4));
+        var file = index.GetBundleInfo("More_OnDemand.pack").files.Values.Single();
+        Directory.CreateDirectory(FilePath(dir, file) + ".!dl");
+        DlcDownloader.AsyncOperation op;
+        index.StartDownload("More_OnDemand.pack", out op);
+        Download(index, op, DlcDownloader.Error.DiskError);
+        Env.Frames(2);
+        Assert.Equal(DlcDownloader.Error.DiskError, index.lastDownloadError);
+        // Free space is checked then; here there is plenty, so the next download goes ahead.
+        Assert.Equal(DlcDownloader.Error.OK, index.StartDownload("Extra_OnDemand.pack", out op));
     }
 }

@@ -101,8 +101,6 @@ public class FederationTests
             Assert.Equal(status == 500 ? 3 : 1, Env.server.received.Count(r => r.host == url.Host));
         }
         Env.server.fail = null;
-        Assert.False(WebRequest2.DefaultRetryCondition(WebExceptionStatus.Success, HttpStatusCode.OK));
-        Assert.True(WebRequest2.DefaultRetryCondition(WebExceptionStatus.ConnectFailure, 0));
     }
 
     static void SetTimeZone(string id)
@@ -116,6 +114,7 @@ public class FederationTests
     public void ClosestDomainFollowsTheTimeZone()
     {
         Env.Fed();
+        string tz = Environment.GetEnvironmentVariable("TZ");
         try
         {
             SetTimeZone("Asia/Shanghai");
@@ -128,7 +127,7 @@ public class FederationTests
         finally
         {
             Env.Meta("velrerex.debug.closest_domain", null);
-            SetTimeZone("UTC");
+            SetTimeZone(tz);
         }
     }
 

@@ -12,6 +12,12 @@ public class TouchToastLogTests
 {
     public TouchToastLogTests() { Env.Init(); }
 
+    static TouchToastLogTests()
+    {
+        // Logging is started once, as a game's boot starts it.
+        DebugCallback.StartLogging(() => new Dictionary<string, string> { { "player", "p1" } });
+    }
+
     static Touch T(TouchPhase phase, float x, float y)
     {
         return new Touch { phase = phase, position = new Vector2(x, y), tapCount = 1 };
@@ -38,7 +44,8 @@ public class TouchToastLogTests
         STouchPad.TouchHoldHandler hold = t => events.Add("hold");
         STouchPad.LongTapHandler longTap = t => events.Add("longtap");
         var rotations = new List<float>();
-        STouchPad.GestureHandler two = g => rotations.Add(((SGestureTwoFingers)g).deltaRotation.eulerAngles.z);
+        // The turn about z, in degrees, read off the quaternion's own components.
+        STouchPad.GestureHandler two = g => { var q = ((SGestureTwoFingers)g).deltaRotation; rotations.Add((float)(2 * Math.Atan2(q.z, q.w) * 180 / Math.PI)); };
         STouchPad.GestureEndHandler twoEnd = () => events.Add("twoEnd");
         pad2.OnTouchStart += start; pad2.OnTouchMove += move; pad2.OnTouchUp += up; pad2.OnSwipe += swipe;
         pad2.OnClick += click; pad2.OnTouchHold += hold; pad2.OnLongTap += longTap;
@@ -150,7 +157,6 @@ public class TouchToastLogTests
     [Fact]
     public void LoggingReachesFileConsoleAndCrashReports()
     {
-        DebugCallback.StartLogging(() => new Dictionary<string, string> { { "player", "p1" } });
         Player.Frame();
         var listener = new GameObject("listener").AddComponent<Listener>();
         Console.instance.AddListener(listener);
@@ -192,7 +198,6 @@ public class TouchToastLogTests
     [Fact]
     public void ConsoleCutsTheOldestPartPastItsSize()
     {
-        DebugCallback.StartLogging();
         for (int i = 0; i < 200; i++) Debug.Log(("L" + i.ToString("000")).PadRight(99, 'x'));
         string output = Console.instance.output;
         Assert.InRange(output.Length, 10000, 15360 + 101);

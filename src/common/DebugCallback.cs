@@ -34,7 +34,6 @@ namespace common
         {
 
             logWillSendThreaded = logWillSendWithMetaThreaded;
-            Application.logMessageReceivedThreaded -= Logging;
             Application.logMessageReceivedThreaded += Logging;
         }
 

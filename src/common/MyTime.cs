@@ -4,7 +4,8 @@ using System.Globalization;
 namespace common
 {
     /// <summary>
-    /// A point in time in UTC, counted in seconds from the Unix epoch.
+    /// A point in time in UTC, held as a DateTime; origin is the Unix epoch that time stamps count
+    /// seconds from.
     /// </summary>
     public class MyTime
     {

@@ -58,14 +58,14 @@ public static class WebRequest2
 		Send("POST", srv, func, null, parameters, complete, context, boundary);
 	}
 
-	public static void GetWithAuth(Uri srv, string func, Auth auth, Dictionary<string, object> parameters, Completion complete, Context context = null)
+	public static void GetWithAuth(Uri srv, string func, Auth auth, Dictionary<string, object> parameters, Completion complete)
 	{
-		Send("GET", srv, func, auth, parameters, complete, context, null);
+		Send("GET", srv, func, auth, parameters, complete, null, null);
 	}
 
-	public static void PostWithAuth(Uri srv, string func, Auth auth, Dictionary<string, object> parameters, Completion complete, Context context = null)
+	public static void PostWithAuth(Uri srv, string func, Auth auth, Dictionary<string, object> parameters, Completion complete)
 	{
-		Send("POST", srv, func, auth, parameters, complete, context, null);
+		Send("POST", srv, func, auth, parameters, complete, null, null);
 	}
 
 	/// <summary>

@@ -2,6 +2,9 @@
 // test gives, and a payment answers unpaid (Error) unless a test's own call sets the next result.
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+
+[assembly: InternalsVisibleTo("Tests")]
 
 namespace common
 {
@@ -51,7 +54,7 @@ namespace common
         public List<SkuDetail> skuDetails;
 
         /// <summary>Set by a test for the next payment only.</summary>
-        public PayResult nextPayResult = PayResult.Error;
+        internal PayResult nextPayResult = PayResult.Error;
 
         /// <summary>The payments asked for, in order.</summary>
         public readonly List<Payment> payments = new List<Payment>();

@@ -2,6 +2,9 @@
 // answers unpaid (Failed) unless a test's own call sets the next result.
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+
+[assembly: InternalsVisibleTo("Tests")]
 
 namespace common
 {
@@ -15,7 +18,7 @@ namespace common
         }
 
         /// <summary>Set by a test for the next payment only.</summary>
-        public PayResult nextPayResult = PayResult.Failed;
+        internal PayResult nextPayResult = PayResult.Failed;
 
         /// <summary>The order ids paid for, in order.</summary>
         public readonly List<string> orders = new List<string>();

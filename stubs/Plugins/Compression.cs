@@ -5,8 +5,7 @@ namespace Unity.IO.Compression
 {
     public enum CompressionMode
     {
-        Decompress = 0,
-        Compress = 1
+        Decompress = 0
     }
 
     public class DeflateStream : System.IO.Compression.DeflateStream

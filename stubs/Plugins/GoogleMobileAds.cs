@@ -1,7 +1,6 @@
 // Stand-in for the Google Mobile Ads plug-in. No ad network is reached: a load succeeds at once
 // (unless a test sets loadFails), and Show raises OnAdClosed.
 using System;
-using System.Collections.Generic;
 
 namespace GoogleMobileAds
 {
@@ -21,13 +20,7 @@ namespace GoogleMobileAds.Api
 
     public enum AdPosition
     {
-        Top,
-        Bottom,
-        TopLeft,
-        TopRight,
-        BottomLeft,
-        BottomRight,
-        Center
+        Top
     }
 
     public class AdSize
@@ -71,9 +64,7 @@ namespace GoogleMobileAds.Api
 
         public BannerView(string adUnitId, AdSize size, AdPosition position)
         {
-            this.adUnitId = adUnitId;
             this.size = size;
-            this.position = position;
             last = this;
         }
 
@@ -83,9 +74,7 @@ namespace GoogleMobileAds.Api
             this.y = y;
         }
 
-        public readonly string adUnitId;
         public readonly AdSize size;
-        public readonly AdPosition position;
         public readonly int x, y;
         public bool loaded { get; private set; }
 
@@ -100,7 +89,6 @@ namespace GoogleMobileAds.Api
         /// <summary>Set by a test: loads fail while this is above zero, and each failure counts it down.</summary>
         public static int loadFails;
 
-        readonly string adUnitId;
         bool loaded;
 
         public event EventHandler<EventArgs> OnAdLoaded;
@@ -109,7 +97,6 @@ namespace GoogleMobileAds.Api
 
         public InterstitialAd(string adUnitId)
         {
-            this.adUnitId = adUnitId;
         }
 
         public void LoadAd(AdRequest request)
@@ -142,11 +129,8 @@ namespace GoogleMobileAds.Api.Mediation.Vungle
 {
     public class VungleInterstitialMediationExtras : GoogleMobileAds.Api.MediationExtras
     {
-        public string[] placements { get; private set; }
-
         public void SetAllPlacements(string[] placements)
         {
-            this.placements = placements;
         }
     }
 }

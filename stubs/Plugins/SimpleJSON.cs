@@ -12,8 +12,8 @@ namespace SimpleJSON
     public abstract class JSONNode
     {
         public virtual JSONNode this[string key] { get { return null; } set { } }
-        public virtual JSONNode this[int index] { get { return null; } set { } }
-        public virtual string Value { get { return string.Empty; } set { } }
+        public virtual JSONNode this[int index] { get { return null; } }
+        public virtual string Value { get { return string.Empty; } }
         public virtual int Count { get { return 0; } }
         public virtual IEnumerable<JSONNode> Childs { get { yield break; } }
 
@@ -91,7 +91,6 @@ namespace SimpleJSON
         public override JSONNode this[int index]
         {
             get { return index >= 0 && index < items.Count ? items[index].Value : null; }
-            set { items[index] = new KeyValuePair<string, JSONNode>(items[index].Key, value); }
         }
 
         public override int Count { get { return items.Count; } }
@@ -101,10 +100,9 @@ namespace SimpleJSON
             get { foreach (var kv in items) yield return kv.Value; }
         }
 
-        /// <summary>Sets the key, replacing an existing value; a null key appends under a fresh name.</summary>
+        /// <summary>Sets the key, replacing an existing value.</summary>
         public override void Add(string key, JSONNode item)
         {
-            if (key == null) key = Guid.NewGuid().ToString();
             var kv = new KeyValuePair<string, JSONNode>(key, item);
             int i = IndexOf(key);
             if (i < 0) items.Add(kv);
@@ -136,7 +134,6 @@ namespace SimpleJSON
         public override JSONNode this[int index]
         {
             get { return index >= 0 && index < items.Count ? items[index] : null; }
-            set { if (index >= 0 && index < items.Count) items[index] = value; else items.Add(value); }
         }
 
         public override int Count { get { return items.Count; } }
@@ -163,7 +160,7 @@ namespace SimpleJSON
     /// <summary>A string, number or boolean; only strings are quoted in the text form.</summary>
     public class JSONData : JSONNode
     {
-        string value;
+        readonly string value;
         readonly bool quoted;
 
         public JSONData(string value) { this.value = value; quoted = true; }
@@ -175,7 +172,7 @@ namespace SimpleJSON
 
         internal JSONData(string value, bool quoted) { this.value = value; this.quoted = quoted; }
 
-        public override string Value { get { return value; } set { this.value = value; } }
+        public override string Value { get { return value; } }
 
         public override void ToString(ref StringBuilder sb)
         {

@@ -10,7 +10,7 @@ using System.Text.Json;
 
 namespace StandIn
 {
-    public class Backend : IDisposable
+    public class Backend
     {
         public class Session
         {
@@ -31,9 +31,9 @@ namespace StandIn
         int nextOrder = 1000;
 
         /// <summary>The federation domain the manifest names; hosts are &lt;location&gt;-&lt;service&gt;&lt;domain&gt;.</summary>
-        public string domain = ".velrerex.test";
+        const string domain = ".velrerex.test";
         /// <summary>The app's package, which the old auth password rule mixes in.</summary>
-        public string packageName = "net.velrerex.client";
+        const string packageName = "net.velrerex.client";
         /// <summary>The folder the DLC file host serves.</summary>
         public string dlcRoot;
         /// <summary>Set by a test: the notify URL new orders name (null: the payment host's).</summary>
@@ -49,8 +49,8 @@ namespace StandIn
         public List<Request> received { get { lock (sync) return new List<Request>(received_); } }
         public List<string> logs { get { lock (sync) return new List<string>(logs_); } }
         public List<Order> orders { get { lock (sync) return new List<Order>(orders_); } }
-        public readonly HashSet<string> redeemCodes = new HashSet<string> { "WELCOME" };
-        public readonly List<string> redeemed = new List<string>();
+        readonly HashSet<string> redeemCodes = new HashSet<string> { "WELCOME" };
+        readonly List<string> redeemed = new List<string>();
 
         public int port { get { return http.port; } }
 
@@ -58,11 +58,6 @@ namespace StandIn
         {
             this.dlcRoot = dlcRoot;
             http = new HttpServer(port, Handle);
-        }
-
-        public void Dispose()
-        {
-            http.Dispose();
         }
 
         /// <summary>The requests received so far whose path ends with the given function.</summary>
@@ -150,7 +145,7 @@ namespace StandIn
         }
 
         /// <summary>The password rule of Auth.GeneratePassword: four hex digits of the user's MD5.</summary>
-        public string Password(string user, bool auth2)
+        static string Password(string user, bool auth2)
         {
             string source = auth2 ? user : user + "." + packageName;
             using (var md5 = MD5.Create())

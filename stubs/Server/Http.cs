@@ -46,13 +46,12 @@ namespace StandIn
         }
     }
 
-    public class HttpServer : IDisposable
+    public class HttpServer
     {
         readonly TcpListener listener;
         readonly Func<Request, Response> handler;
         /// <summary>Self-signed, made at start, for the tunnels of CONNECT.</summary>
         readonly X509Certificate2 certificate;
-        volatile bool running = true;
 
         public int port { get; private set; }
 
@@ -72,12 +71,11 @@ namespace StandIn
 
         void Accept()
         {
-            while (running)
+            while (true)
             {
                 TcpClient client;
                 try { client = listener.AcceptTcpClient(); }
                 catch (SocketException) { return; }
-                catch (ObjectDisposedException) { return; }
                 ThreadPool.QueueUserWorkItem(_ => Serve(client));
             }
         }
@@ -228,12 +226,6 @@ namespace StandIn
             s.Write(head, 0, head.Length);
             s.Write(resp.body, 0, resp.body.Length);
             s.Flush();
-        }
-
-        public void Dispose()
-        {
-            running = false;
-            listener.Stop();
         }
     }
 }

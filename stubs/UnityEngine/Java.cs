@@ -7,8 +7,11 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.NetworkInformation;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Xml.Linq;
+
+[assembly: InternalsVisibleTo("Tests")]
 
 namespace UnityEngine.Java
 {
@@ -24,7 +27,7 @@ namespace UnityEngine.Java
         internal static string externalFilesDir { get { return Path.Combine(externalStorage, "Android", "data", Application.bundleIdentifier, "files"); } }
 
         public File getFilesDir() { return new File(filesDir); }
-        public File getExternalFilesDir(string type) { return new File(type == null ? externalFilesDir : Path.Combine(externalFilesDir, type)); }
+        public File getExternalFilesDir(string type) { return new File(externalFilesDir); }
         public ContentResolver getContentResolver() { return new ContentResolver(); }
         public object getSystemService(string name) { return name == "phone" ? new TelephonyManager() : null; }
     }
@@ -196,8 +199,8 @@ namespace UnityEngine.Java
             /// <summary>Set by a test: product details by item id, as JSON.</summary>
             public static readonly Dictionary<string, string> products = new Dictionary<string, string>();
 
-            /// <summary>Set by a test for the next payment only; payments otherwise answer unpaid (-1).</summary>
-            public static int nextPayResult = -1;
+            /// <summary>Set by a test for the next payment call only; payments otherwise answer unpaid (-1).</summary>
+            internal static int nextPayResult = -1;
 
             bool loggedIn;
 
@@ -235,16 +238,28 @@ namespace UnityEngine.Java
             public void preprocessUnfinishedPayment(string itemId, string orderId, JSONObject extra)
             {
                 Record("preprocessUnfinishedPayment", itemId, orderId, extra);
-                Answer("onPreprocessUnfinishedPaymentResult", extra, 0, "nothing unfinished");
+                int result = TakePayResult();
+                Answer("onPreprocessUnfinishedPaymentResult", extra, result, PayMessage(result));
             }
 
             public void pay(string orderId, string storeSpecificId, string priceString, string title, string description, string currencyCode, float localizedPrice, string orderDescription, JSONObject extra)
             {
                 Record("pay", orderId, storeSpecificId, priceString, title, description, currencyCode, localizedPrice, orderDescription, extra);
+                int result = TakePayResult();
+                Answer("onOrderCreated", extra, orderId);
+                Answer("onPaymentResult", extra, result, PayMessage(result));
+            }
+
+            static int TakePayResult()
+            {
                 int result = nextPayResult;
                 nextPayResult = -1;
-                Answer("onOrderCreated", extra, orderId);
-                Answer("onPaymentResult", extra, result, result == 0 ? "paid" : (result == -2 ? "cancelled" : "unpaid"));
+                return result;
+            }
+
+            static string PayMessage(int result)
+            {
+                return result == 0 ? "paid" : (result == -2 ? "cancelled" : "unpaid");
             }
 
             public void paymentComplete(string orderId, JSONObject extra) { Record("paymentComplete", orderId, extra); Answer("onPaymentCompleteResult", extra, 0, string.Empty); }

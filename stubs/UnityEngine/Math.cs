@@ -58,20 +58,6 @@ namespace UnityEngine
             double s = Math.Sqrt((1 + dot) * 2);
             return new Quaternion((float)(cx / s), (float)(cy / s), (float)(cz / s), (float)(s / 2));
         }
-
-        /// <summary>Rotation angles in degrees about x, y and z, each in [0, 360).</summary>
-        public Vector3 eulerAngles
-        {
-            get
-            {
-                double sinp = 2 * (w * x - y * z);
-                double ex = Math.Abs(sinp) >= 1 ? Math.PI / 2 * Math.Sign(sinp) : Math.Asin(sinp);
-                double ey = Math.Atan2(2 * (w * y + z * x), 1 - 2 * (x * x + y * y));
-                double ez = Math.Atan2(2 * (w * z + x * y), 1 - 2 * (z * z + x * x));
-                Func<double, float> deg = r => (float)(((r * 180 / Math.PI) % 360 + 360) % 360);
-                return new Vector3(deg(ex), deg(ey), deg(ez));
-            }
-        }
     }
 
     public struct Color

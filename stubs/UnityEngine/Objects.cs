@@ -17,7 +17,6 @@ namespace UnityEngine
         public static void Destroy(Object obj)
         {
             if (obj is GameObject go) go.DestroyTree();
-            else if (obj is Component c) c.gameObject.RemoveComponent(c);
         }
 
         public static void DontDestroyOnLoad(Object target)
@@ -73,11 +72,6 @@ namespace UnityEngine
             return Player.Find(name);
         }
 
-        public void SendMessage(string methodName, SendMessageOptions options)
-        {
-            SendMessage(methodName, null, options);
-        }
-
         public void SendMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
         {
             bool received = false;
@@ -91,12 +85,6 @@ namespace UnityEngine
             }
             if (!received && options == SendMessageOptions.RequireReceiver)
                 Debug.LogError("SendMessage " + methodName + " has no receiver!");
-        }
-
-        internal void RemoveComponent(Component c)
-        {
-            lock (components) components.Remove(c);
-            c.destroyed = true;
         }
 
         internal void DestroyTree()

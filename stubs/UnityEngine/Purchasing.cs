@@ -8,24 +8,19 @@ namespace UnityEngine.Purchasing
     public enum PurchaseFailureReason
     {
         PurchasingUnavailable,
-        ExistingPurchasePending,
         ProductUnavailable,
-        SignatureInvalid,
         UserCancelled,
         PaymentDeclined,
-        DuplicateTransaction,
-        Unknown
+        DuplicateTransaction
     }
 
     public class ProductDefinition
     {
         public ProductDefinition(string id, string storeSpecificId)
         {
-            this.id = id;
             this.storeSpecificId = storeSpecificId;
         }
 
-        public string id { get; private set; }
         public string storeSpecificId { get; private set; }
     }
 
