@@ -80,9 +80,11 @@ public class FederationTests
         // The Error service fails too: the report goes to the fallback error address.
         Env.server.fail = req => req.path == "/redeem" || req.host.StartsWith(Config.fedLocation + "-error.") ? 500 : 0;
         code = 0;
+        before = Env.server.Received("fed_error").Count;
         Fed.instance.Redeem_UseRedeemCode("WELCOME", "1", 2, c => code = c);
-        Assert.True(Env.Run(() => Env.server.Received("fed_error").Any(r => r.host.Contains("-error-beta."))));
-        Assert.Contains("failbackLogging", Env.server.Received("fed_error").Last().form["body"]);
+        Func<StandIn.Request> fallback = () => Env.server.Received("fed_error").Skip(before).LastOrDefault(r => r.host.Contains("-error-beta."));
+        Assert.True(Env.Run(() => fallback() != null));
+        Assert.Contains("failbackLogging", fallback().form["body"]);
         Env.server.fail = null;
     }
 
