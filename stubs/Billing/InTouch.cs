@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 
+// Only the tests may set the billing stand-ins' next results (here and in PaySdk).
 [assembly: InternalsVisibleTo("Tests")]
 
 namespace common

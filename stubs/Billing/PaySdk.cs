@@ -2,9 +2,6 @@
 // answers unpaid (Failed) unless a test's own call sets the next result.
 using System;
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
-
-[assembly: InternalsVisibleTo("Tests")]
 
 namespace common
 {
