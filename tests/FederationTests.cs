@@ -105,6 +105,28 @@ public class FederationTests
         Env.server.fail = null;
     }
 
+    [Fact]
+    public void AuthorizedActionsRunOnceAndARefusedSignInEnds()
+    {
+        Env.Fed();
+        var auth = (Auth)typeof(Fed).GetField("auth", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Fed.instance);
+        // An action that queues another: both run, once each.
+        var ran = new List<string>();
+        auth.PerformAuthorizedAction(() => { ran.Add("outer"); auth.PerformAuthorizedAction(() => ran.Add("inner")); });
+        Assert.True(Env.Run(() => ran.Contains("inner")));
+        Env.Frames(3);
+        Assert.Equal(new[] { "outer", "inner" }, ran);
+
+        // A sign-in refused to the end is over; the next one signs in again.
+        string scope = Env.server.Received("auth2").Last().form["scope"];
+        Env.server.fail = req => req.path == "/auth2" ? 400 : 0;
+        auth.Authorize(UserType.Anonymous, common.Device.uuid, scope);
+        Assert.True(Env.Run(() => auth.authorized));
+        Env.server.fail = null;
+        auth.Authorize(UserType.Anonymous, common.Device.uuid, scope);
+        Assert.True(Env.Run(() => auth.authorized && auth.ToString().StartsWith("cookie:")));
+    }
+
     static void SetTimeZone(string id)
     {
         Environment.SetEnvironmentVariable("TZ", id);

@@ -64,6 +64,8 @@ public class ServicesTests
         Fed.instance.Tracking_TrackValue("kept2", 2);
         Player.Pause(true);
         Assert.Equal(2, Directory.GetFiles(trackingDir).Length);
+        // A file cut short is dropped with the merged ones; it doesn't stop the merge.
+        File.WriteAllText(Path.Combine(trackingDir, "t_1"), "[{\"_event_id\":");
 
         Env.server.fail = null;
         Player.Pause(false);
@@ -78,6 +80,31 @@ public class ServicesTests
         Fed.instance.Tracking_Critical("dropped", new Dictionary<string, string>());
         Assert.True(Env.Run(() => Env.server.Received("log").Any(r => r.form["logs"].Contains("dropped")) && Directory.GetFiles(trackingDir).Length == 0));
         Env.server.fail = null;
+    }
+
+    [Fact]
+    public void TrackingFromAnotherThreadLosesNothingOnPause()
+    {
+        Env.Fed();
+        Clean();
+        int count = 0;
+        bool tracking = true;
+        var tracker = new System.Threading.Thread(() =>
+        {
+            for (; System.Threading.Volatile.Read(ref tracking); count++)
+            {
+                Fed.instance.Tracking_TrackValue("threaded", count);
+                if (count % 200 == 0) System.Threading.Thread.Sleep(1);
+            }
+        });
+        tracker.Start();
+        for (var until = DateTime.UtcNow.AddSeconds(0.5); DateTime.UtcNow < until; ) Player.Pause(true);
+        tracking = false;
+        tracker.Join();
+        Player.Pause(true);
+        int saved = Directory.GetFiles(trackingDir).Sum(f => JSON.Parse(File.ReadAllText(f)).Childs.Count(e => e["_event_id"].Value == "threaded"));
+        Clean();
+        Assert.Equal(count, saved);
     }
 
     [Fact]

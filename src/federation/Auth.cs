@@ -67,11 +67,13 @@ public class Auth
 
 	void ConsumePendingActions()
 	{
-		foreach (Action action in pendingActions) {
+		// Actions queued while these run stay for the next round.
+		var actions = pendingActions.ToArray ();
+		foreach (Action action in actions) {
 			action.Invoke ();
 		}
 
-		pendingActions.Clear ();
+		pendingActions.RemoveRange (0, actions.Length);
 	}
 
 	public void PerformAuthorizedAction(Action action, bool renewAuth = false, bool unbreakable = true)
@@ -153,6 +155,8 @@ public class Auth
 					if (complete != null) {
 						complete();
 					}
+				} else {
+					authoring = false;
 				}
 			}, Config.maxTries, null, Config.retryDurationIncreasement, Config.retryDurationIncreasement));
 	}

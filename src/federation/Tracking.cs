@@ -255,7 +255,7 @@ namespace federation {
 
 		/// <summary>
 		/// Merges every saved file into one new pack and deletes the originals only after that pack
-		/// was written; any read error abandons the merge and leaves all files in place.
+		/// was written; a file that can't be opened abandons the merge and leaves all files in place.
 		/// </summary>
 		private string[] CombineAllPackedStubs() {
 			string[] pack = null;
@@ -266,25 +266,30 @@ namespace federation {
 					FileStream fs = null;
 					foreach (string p in files) {
 						fs = new FileStream(p, FileMode.Open);
-						JSONArray json = JSONNode.LoadFromStream(fs) as JSONArray;
-						foreach (JSONClass stub in json) {
-							string event_id = stub[kEventId];
-							int date = stub[kDate].AsInt;
-							UInt64 log_id = stub[kLogId].AsUlong;
-							JSONClass content = new JSONClass();
-							foreach (KeyValuePair<string, JSONNode> kv in stub) {
-								if (kv.Key != kEventId && kv.Key != kDate && kv.Key != kLogId) {
-									content[kv.Key] = kv.Value;
+						try {
+							JSONArray json = JSONNode.LoadFromStream(fs) as JSONArray;
+							foreach (JSONClass stub in json) {
+								string event_id = stub[kEventId];
+								int date = stub[kDate].AsInt;
+								UInt64 log_id = stub[kLogId].AsUlong;
+								JSONClass content = new JSONClass();
+								foreach (KeyValuePair<string, JSONNode> kv in stub) {
+									if (kv.Key != kEventId && kv.Key != kDate && kv.Key != kLogId) {
+										content[kv.Key] = kv.Value;
+									}
 								}
+								stubs.Add(new Stub {
+									_event_id = event_id,
+									_log_id = log_id,
+									_date = date,
+									content = content
+								});
 							}
-							stubs.Add(new Stub {
-								_event_id = event_id,
-								_log_id = log_id,
-								_date = date,
-								content = content
-							});
+						} catch (Exception) {
+							// A file that doesn't read as saved events is dropped with the merged ones.
+						} finally {
+							fs.Close();
 						}
-						fs.Close();
 					}
 					fs = null;
 					CheckUnsentTrackingLimits(stubs);
@@ -360,8 +365,12 @@ namespace federation {
 		public void OnAppPause(bool pauseStatus) {
 			if (pauseStatus) {
 				// Saves without sending; the files are uploaded on the next resume.
-				PackAndSaveStubs(criticals);
-				PackAndSaveStubs(normals);
+				lock (criticals) {
+					PackAndSaveStubs(criticals);
+				}
+				lock (normals) {
+					PackAndSaveStubs(normals);
+				}
 			} else {
 				string[] pack = CombineAllPackedStubs();
 				if (pack != null) {

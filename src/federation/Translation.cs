@@ -59,9 +59,11 @@ namespace federation {
 					{ "text", WebRequest2.UrlEncode(Text) }, { "hash", Hash }, { "lang" , Lang }
 				}, (WebExceptionStatus status, HttpStatusCode code, JSONClass payload, CookieCollection _1, WebHeaderCollection _2, WebRequest2.Context _3) => {
 					if (status == WebExceptionStatus.Success && code == HttpStatusCode.OK) {
-						// The reply holds the translation under the language code key.
+						// The reply holds the translation under the language code key; an empty one isn't cached.
 						JSONNode result = payload[Lang];
-						AddLocalTranslation(Text, Lang, result);
+						if (!string.IsNullOrEmpty(result)) {
+							AddLocalTranslation(Text, Lang, result);
+						}
 						complete(result);
 					} else {
 						complete(string.Empty);
@@ -77,14 +79,17 @@ namespace federation {
 		public void InitTranslation() {
 			FileStream fs = null;
 			fs = new FileStream(TranslationPath, FileMode.Open);
-			JSONArray json = JSONNode.LoadFromStream(fs) as JSONArray;
+			try {
+				JSONArray json = JSONNode.LoadFromStream(fs) as JSONArray;
 
-			foreach (JSONClass o in json) {
-				foreach (KeyValuePair<string, JSONNode> kv in o) {
-					TranslationDict[kv.Key] = kv.Value;
+				foreach (JSONClass o in json) {
+					foreach (KeyValuePair<string, JSONNode> kv in o) {
+						TranslationDict[kv.Key] = kv.Value;
+					}
 				}
+			} finally {
+				fs.Close();
 			}
-			fs.Close();
 		}
 
 		public string RetrieveLocalTranslation(string text, string lang) {
