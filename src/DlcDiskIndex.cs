@@ -29,6 +29,10 @@ public class DlcDiskIndex : DlcIndex
 				}
 			}
 		}
+		catch (System.FormatException)
+		{
+			// An unreadable id leaves the disk index without an index.
+		}
 		finally
 		{
 			SetState(State.NoUpdate);

@@ -37,7 +37,7 @@ public abstract class DlcDownloader
 		public long size { get { return downloader.totalSize; } }
 		public bool isDone { get { return downloader.state == State.End; } }
 		public Error success { get { return downloader.success; } }
-		public float progress { get { return downloadedSize / (float)size; } }
+		public float progress { get { return size > 0 ? downloadedSize / (float)size : 0f; } }
 		public byte[] content { get { return downloader.content; } }
 
 		public void Stop()
@@ -82,7 +82,8 @@ public abstract class DlcDownloader
 
 	public void Stop()
 	{
-		SetState(State.Cancel);
+		// An ended download keeps its result.
+		if (state != State.End) SetState(State.Cancel);
 	}
 
 	public virtual void Update()

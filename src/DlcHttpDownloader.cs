@@ -110,7 +110,7 @@ public class DlcHttpDownloader : DlcDownloader
                         }
                         // Feeds verified blocks into the running whole-file CRC, so the final
                         // check covers resumed bytes plus new ones.
-                        crc.CalculateBytesCrc(block, 0, readBytes);
+                        if (crc != null) crc.CalculateBytesCrc(block, 0, readBytes);
                     }
 
                     // When every block matched, the file is already complete. Position equals
@@ -140,7 +140,8 @@ public class DlcHttpDownloader : DlcDownloader
         }
         catch (Exception e)
         {
-            // Any IO failure leaves chunkStream null, which becomes DiskError below.
+            // Any IO failure closes and drops chunkStream, which becomes DiskError below.
+            if (chunkStream != null) chunkStream.Close();
             chunkStream = null;
         }
 
@@ -289,6 +290,12 @@ public class DlcHttpDownloader : DlcDownloader
                     if (returnContent)
                     {
                         content = new byte[totalSize];
+                        // A resumed part is read back from the file, which ends where it was.
+                        if (existChunkSize > 0)
+                        {
+                            writer.Seek(0, SeekOrigin.Begin);
+                            for (int read = 0; read < existChunkSize; ) read += writer.Read(content, read, (int)existChunkSize - read);
+                        }
                     }
                     stream = resp.GetResponseStream();
                     stream.BeginRead(buffer, 0, buffer.Length, ResponseReadCallback, stream);
@@ -316,7 +323,7 @@ public class DlcHttpDownloader : DlcDownloader
 
     /// <summary>
     /// Each completed read feeds the CRC and the optional in-memory copy. The data is then written
-    /// under a lock on the writer, and the next read is started only while the state is still
+    /// under the lock CloseAtEnd takes, and the next read is started only while the state is still
     /// Downloading.
     /// </summary>
     void ResponseReadCallback(IAsyncResult readHandle)
@@ -378,7 +385,7 @@ public class DlcHttpDownloader : DlcDownloader
 
         try
         {
-            lock (writer)
+            lock (this)
             {
                 // The check is repeated inside the lock because CloseAtEnd may have closed the
                 // writer on another thread after the first check.

@@ -333,12 +333,20 @@ public abstract class DlcIndex
             op = null;
             return DlcDownloader.Error.Downloaded;
         }
-        // A bundle that is already running gets the existing operation back instead of a second
-        // downloader.
+        // A bundle that is already running or queued gets the existing operation back instead of a
+        // second downloader.
         if (downloaders.ContainsKey(name))
         {
             op = downloaders[name].op;
             return DlcDownloader.Error.OK;
+        }
+        foreach (var queued in queuedDownloaders)
+        {
+            if (queued.op.name == name)
+            {
+                op = queued.op;
+                return DlcDownloader.Error.OK;
+            }
         }
         // After a disk error, new downloads are refused while less than 5 MB is free. If the
         // previous error was not a disk error, free space is not checked.
@@ -364,7 +372,9 @@ public abstract class DlcIndex
         {
             lastDownloadError = op.success;
         }
-        downloaders.Remove(bundle.name);
+        // Only its own entry: a download of the bundle started again since keeps running.
+        DlcBundleDownloader running;
+        if (downloaders.TryGetValue(bundle.name, out running) && running.op == op) downloaders.Remove(bundle.name);
     }
 
     public DlcDownloader.Error StartDownloads(Demand demand, out DlcDownloader.AsyncOperation op)
@@ -407,7 +417,8 @@ public abstract class DlcIndex
         {
             lastDownloadError = op.success;
         }
-        downloaders.Remove(name);
+        DlcBundleDownloader running;
+        if (downloaders.TryGetValue(name, out running) && running.op == op) downloaders.Remove(name);
     }
 
     protected virtual void DoStopAllDownloads()

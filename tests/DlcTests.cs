@@ -194,6 +194,9 @@ public class DlcTests
         Assert.Equal(bin.name, disk.GetBundleFileInfo("BIN[S1]_MANDATORY.PACK.F0").name);
         Assert.True(disk.GetBundleFileToLoad("_LuaRoot_Mandatory.pack.F1").downloaded);
         Assert.Null(new DlcDiskIndex(dir, "1.0.0", "s9", null).GetBundleInfo("Bin_Mandatory.pack"));
+        string unreadable = NewDir();
+        File.WriteAllText(Path.Combine(unreadable, "dlc_index_mixed_id"), "");
+        Assert.False(new DlcDiskIndex(unreadable, "1.0.0", "s1", null).isReady);
         var extra = disk.GetBundleFileInfo("ALIAS0EXTRA_ONDEMAND.PACK");
         Assert.Equal("extra_ondemand.pack.f0", extra.names[0]);
         Assert.Same(extra, disk.GetBundleFileToLoad("Extra_OnDemand.pack.F0"));
@@ -225,6 +228,43 @@ public class DlcTests
         Assert.Equal(DlcDownloader.Error.Cancel, op1.success);
         Assert.Equal(DlcDownloader.Error.Cancel, op2.success);
         DlcIndex.maxBundleDownloadingCount = 2;
+
+        // Started again at once, a bundle asked for twice before the next update gets one
+        // operation; stopping it once it has ended keeps its result.
+        DlcDownloader.AsyncOperation again;
+        index.StartDownload("More_OnDemand.pack", out op2);
+        index.StartDownload("More_OnDemand.pack", out again);
+        Download(index, again, DlcDownloader.Error.Downloaded);
+        index.StopAllDownloads();
+        Assert.Equal(DlcDownloader.Error.Downloaded, again.success);
+    }
+
+    [Fact]
+    public void AResumeReadsItsBlocksBackAndFreesThePartialFile()
+    {
+        string dir = NewDir();
+        var data = contents["big_mandatory.pack.f0"];
+        var hashes = Enumerable.Range(0, 3).Select(b => Crc(data, b << 20, Math.Min(1 << 20, data.Length - (b << 20)))).ToArray();
+        Func<string, uint, uint[], DlcDownloader.AsyncOperation> download = (name, hash, blockHashes) =>
+        {
+            var downloader = new DlcHttpDownloader(rootUrl + "packs/Big_Mandatory.pack", name, dir, name, 0, data.Length, true, hash, blockHashes);
+            var op = downloader.Start();
+            Assert.True(Env.Run(() => { downloader.Update(); return op.isDone; }));
+            return op;
+        };
+        File.WriteAllBytes(Path.Combine(dir, "big.!dl"), data.Take((1 << 20) + 500).ToArray());
+        File.WriteAllBytes(Path.Combine(dir, "big2.!dl"), data.Take((1 << 20) + 500).ToArray());
+
+        // Too few block hashes fail the check; the partial file is free for the next try.
+        uint whole = Crc(data, 0, data.Length);
+        Assert.Equal(DlcDownloader.Error.DiskError, download("big", whole, hashes.Take(1).ToArray()).success);
+        Assert.Equal(DlcDownloader.Error.Downloaded, download("big", whole, hashes).success);
+        Assert.Equal(data, File.ReadAllBytes(Path.Combine(dir, "big")));
+
+        // Block hashes without a whole-file hash resume too, and the content holds the resumed part.
+        var resumed = download("big2", 0, hashes);
+        Assert.Equal(DlcDownloader.Error.Downloaded, resumed.success);
+        Assert.Equal(data, resumed.content);
     }
 
     [Fact]
