@@ -52,6 +52,8 @@ public class AndroidTests
         ChannelSdkUnity.Sdk.products["gold"] = "{\"price\":\"$0.99\"}";
         Assert.Equal("$0.99", sdk.GetProductDetails("gold", null)["price"].Value);
         Assert.Null(sdk.GetProductDetails("none", null));
+        ChannelSdkUnity.Sdk.products["empty"] = "{}";
+        Assert.Null(sdk.GetProductDetails("empty", null));
         Assert.True(sdk.IsMethodSupported("Login"));
         Assert.Equal("login", LastCall("isMethodSupported")[0]);
         ChannelSdkUnity.sdkName = null;
@@ -126,6 +128,13 @@ public class AndroidTests
         Action<string, object[]> call = (name, args) => type.GetMethods().First(m => m.Name == name && m.GetParameters().Length == args.Length).Invoke(admob, args);
         SdkEnabler.instance.admobAppIdAndroid = "app-1";
         SdkEnabler.instance.admobBannerIdAndroid = "banner-1";
+        var shown = new List<bool>();
+        // With no interstitial id, an interstitial is answered as not shown.
+        SdkEnabler.instance.admobInterstitialIdAndroid = "";
+        call("Init", new object[0]);
+        call("RequestInterstitial", new object[] { (Action<bool>)shown.Add });
+        Assert.Equal(new[] { false }, shown);
+        shown.Clear();
         SdkEnabler.instance.admobInterstitialIdAndroid = "inter-1";
         Screen.dpi = 480f;
         call("Init", new object[0]);
@@ -134,11 +143,12 @@ public class AndroidTests
         call("RequestBanner", new object[] { 600, 150, AdPosition.Top });
         Assert.Equal(new[] { 200, 50 }, new[] { BannerView.last.size.Width, BannerView.last.size.Height });
         Assert.True(BannerView.last.loaded);
+        var first = BannerView.last;
         call("RequestBanner", new object[] { 300, 90, 60, 30 });
+        Assert.True(first.destroyed);
         Assert.Equal(new[] { 100, 30, 20, 10 }, new[] { BannerView.last.size.Width, BannerView.last.size.Height, BannerView.last.x, BannerView.last.y });
         Screen.dpi = 320f;
 
-        var shown = new List<bool>();
         InterstitialAd.loadFails = 2;
         call("RequestInterstitial", new object[] { (Action<bool>)shown.Add });
         Assert.Equal(new[] { true }, shown);

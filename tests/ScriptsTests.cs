@@ -130,6 +130,19 @@ public class ScriptsTests
         Assert.True(macros.ContainsKey("SDK_ADMOB_APP_IDI_OS"));
     }
 
+    static System.Collections.IEnumerator Yields(int count)
+    {
+        for (int i = 0; i < count; i++) yield return i;
+    }
+
+    [Fact]
+    public void CoroutineRunsSynchronouslyUpToItsCallLimit()
+    {
+        CoroutineHelper.RunSynchronously(Yields(9), 10);
+        var run = System.Threading.Tasks.Task.Run(() => Assert.Throws<CoroutineHelper.CoroutineTimeoutException>(() => CoroutineHelper.RunSynchronously(Yields(int.MaxValue), 10)));
+        Assert.True(run.Wait(5000));
+    }
+
     class CopyContext : AssemblyLoadContext
     {
         readonly string path;

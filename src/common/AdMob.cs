@@ -36,6 +36,7 @@ class AdMob : SdkInstance<AdMob> {
 		int width_dp = Utils.Px2Dp(width);
 		int height_dp = Utils.Px2Dp(height);
 
+		if (bannerView != null) bannerView.Destroy ();
 		bannerView = new BannerView (ScriptableConfig<SdkEnabler>.instance.admobBannerIdAndroid, new AdSize (width_dp, height_dp), position);
 
 		LoadBanner ();
@@ -47,6 +48,7 @@ class AdMob : SdkInstance<AdMob> {
 		int x_dp = Utils.Px2Dp(x);
 		int y_dp = Utils.Px2Dp(y);
 
+		if (bannerView != null) bannerView.Destroy ();
 		bannerView = new BannerView (ScriptableConfig<SdkEnabler>.instance.admobBannerIdAndroid, new AdSize (width_dp, height_dp), x_dp, y_dp );
 
 		LoadBanner ();
@@ -60,6 +62,10 @@ class AdMob : SdkInstance<AdMob> {
 
 	/** Interstitial 広告リクエスト */
 	public void RequestInterstitial (System.Action<bool> endCallback) {
+		if (interstitialLoader == null) {
+			endCallback (false);
+			return;
+		}
 		interstitialLoader.RequestInterstitial (endCallback);
 	}
 
@@ -91,6 +97,7 @@ class AdMob : SdkInstance<AdMob> {
 				interstitial.OnAdLoaded -= OnAdLoaded;
 				interstitial.OnAdFailedToLoad -= OnAdFailedToLoad;
 				interstitial.OnAdClosed -= OnAdClosed;
+				interstitial.Destroy ();
 			}
 
 			interstitial = new InterstitialAd (id);

@@ -321,7 +321,7 @@ namespace common
         {
             var ret = GetSdk().Call<AndroidJavaObject>("getProductDetails", itemId, JsonCSharpToJava(extra));
             var jRet = JsonJavaToCSharp(ret);
-            if (jRet.Count == 0) return null;
+            if (jRet == null || jRet.Count == 0) return null;
             return jRet;
         }
 
@@ -423,7 +423,7 @@ namespace common
                 {
                     methodInfo = typeof(ChannelSdk).GetMethod(methodName, new Type []{typeof(JSONClass)});
 
-                    methodInfo.Invoke(ChannelSdk.instance, new object[]{ null});
+                    if (methodInfo != null) methodInfo.Invoke(ChannelSdk.instance, new object[]{ null});
                     return;
                 }
                 methodInfo.Invoke(null, null);

@@ -8,12 +8,18 @@ namespace common
     {
         /// <summary>
         /// Runs a coroutine to the end on the calling thread. Current is read before the first
-        /// MoveNext, so the first pass normally sees null.
+        /// MoveNext, so the first pass normally sees null. A coroutine that needs more than
+        /// maxNumberOfCalls calls of MoveNext throws CoroutineTimeoutException.
         /// </summary>
         public static void RunSynchronously(IEnumerator coroutine, int maxNumberOfCalls = 100 )
         {
+            int numberOfCalls = 0;
             do
             {
+                if (numberOfCalls++ == maxNumberOfCalls)
+                {
+                    throw new CoroutineTimeoutException("The coroutine did not end within " + maxNumberOfCalls + " calls.");
+                }
                 var current = coroutine.Current;
                 if (current != null)
                 {

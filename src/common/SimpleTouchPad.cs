@@ -156,7 +156,7 @@ namespace common
                     stouchResult.phase = TouchPhase.Began;
                     stouchResult.deltaPosition = Vector2.zero;
                     stouchResult.deltaTime = 0.0f;
-                    stouchResult.tapCount = tapCount[touchId] + 1;
+                    stouchResult.tapCount = ++tapCount[touchId];
 
                     stouchResult.startTime = Time.realtimeSinceStartup;
                     stouchResult.startPosition = stouchResult.position;

@@ -78,9 +78,16 @@ namespace GoogleMobileAds.Api
         public readonly int x, y;
         public bool loaded { get; private set; }
 
+        public bool destroyed { get; private set; }
+
         public void LoadAd(AdRequest request)
         {
             loaded = true;
+        }
+
+        public void Destroy()
+        {
+            destroyed = true;
         }
     }
 
@@ -114,6 +121,11 @@ namespace GoogleMobileAds.Api
         public bool IsLoaded()
         {
             return loaded;
+        }
+
+        public void Destroy()
+        {
+            loaded = false;
         }
 
         public void Show()

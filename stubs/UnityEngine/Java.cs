@@ -196,7 +196,7 @@ namespace UnityEngine.Java
         {
             static readonly string[] supported = { "checkUpdate", "login", "isLoggedIn", "serverList", "checkServer", "getProductDetails", "preprocessUnfinishedPayment", "pay", "paymentComplete", "share", "logout", "switchAccount", "exit", "trackEvent" };
 
-            /// <summary>Set by a test: product details by item id, as JSON.</summary>
+            /// <summary>Set by a test: product details by item id, as JSON; an item with none answers null.</summary>
             public static readonly Dictionary<string, string> products = new Dictionary<string, string>();
 
             /// <summary>Set by a test for the next payment call only; payments otherwise answer unpaid (-1).</summary>
@@ -232,7 +232,7 @@ namespace UnityEngine.Java
             {
                 Record("getProductDetails", itemId, extra);
                 string json;
-                return products.TryGetValue(itemId, out json) ? new JSONObject(json) : new JSONObject();
+                return products.TryGetValue(itemId, out json) ? new JSONObject(json) : null;
             }
 
             public void preprocessUnfinishedPayment(string itemId, string orderId, JSONObject extra)
