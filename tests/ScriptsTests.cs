@@ -176,6 +176,7 @@ public class ScriptsTests
                 UnityEngine.Object.Destroy(go);
                 Assert.Equal(5, calls.Count(c => c == "setup"));
                 Assert.Equal(2, calls.Count(c => c == "teardown"));
+                Assert.Equal(1, calls.Count(c => c == "inherited"));
             }
         }
         finally
@@ -183,7 +184,7 @@ public class ScriptsTests
             Application.logMessageReceivedThreaded -= record;
         }
         Assert.Equal(2, logs.Count);
-        Assert.StartsWith("Error PlayingTest 2/4 Passed:", logs[0]);
+        Assert.StartsWith("Error PlayingTest 3/5 Passed:", logs[0]);
         Assert.Contains("fails on purpose", logs[0]);
         Assert.Contains("Expected exception System.InvalidOperationException.", logs[0]);
         Assert.Equal("Log PlayingTest ALL PASSED!", logs[1]);

@@ -8,8 +8,8 @@ namespace playingtest {
 	public class PlayingTest : MonoBehaviour {
 		
 		void Start () {
-			// Only public instance methods of types marked directly as fixtures are collected, and
-			// a fixture with no marked methods gets no Context.
+			// Only public instance methods of types marked directly as fixtures are collected, those
+			// they inherit under the fixture itself, and a fixture with no marked methods gets no Context.
 			var contextList = Assembly.Load("Assembly-CSharp").GetTypes().
 				Union(
 					Assembly.Load("Assembly-CSharp-firstpass").GetTypes()
@@ -19,7 +19,7 @@ namespace playingtest {
 				Where(m=>m.GetCustomAttributes(typeof(TestFixtureSetUpAttribute), false).Length > 0 ||
 				         m.GetCustomAttributes(typeof(TestFixtureTearDownAttribute), false).Length > 0 ||
 				        m.GetCustomAttributes(typeof(TestAttribute), false).Length > 0).
-				GroupBy(m=>m.DeclaringType).ToDictionary(grp=>grp.Key,grp=>grp.ToList()).
+				GroupBy(m=>m.ReflectedType).ToDictionary(grp=>grp.Key,grp=>grp.ToList()).
 				Select(kv=>new Context(kv.Key,kv.Value)).ToArray();
 			foreach(var context in contextList)
 				context.Run();
@@ -171,13 +171,14 @@ namespace playingtest {
 								{
 									++passedCount;
 									succeeded = true;
+									break;
 								}
 							}
 						}
 						// The recorded exception is the cause, not the reflection or setup
-						// wrapper.
+						// wrapper; one thrown by the call itself has no cause and is recorded as is.
 						if(!succeeded)
-							failedTests.Add(ex.InnerException);
+							failedTests.Add(ex.InnerException ?? ex);
 					}
 				}
 			}

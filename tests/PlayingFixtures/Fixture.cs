@@ -27,4 +27,15 @@ namespace playingtest
         [Test]
         public void Fails() { calls.Add("fails"); if (failing) throw new AssertionException("fails on purpose"); }
     }
+
+    public abstract class BaseFixture
+    {
+        [Test]
+        public void Inherited() { SampleFixture.calls.Add("inherited"); }
+    }
+
+    [TestFixture]
+    public class DerivedFixture : BaseFixture
+    {
+    }
 }
