@@ -109,8 +109,7 @@ public class BuildEnv : ScriptableConfig<BuildEnv> {
     }
     public static string payChannel {
         get {
-            string channel = Utils.GetConfigFromManifest("velrerex.iap.pay_channel");
-            return channel;
+            return Utils.GetConfigFromManifest("velrerex.iap.pay_channel");
         }
     }
     public static string socialPlatform {

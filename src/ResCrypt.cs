@@ -56,19 +56,15 @@ public class ResCrypt {
                 
         MemoryStream msx = new MemoryStream();
         int size = 0;
-        int tSize = 0;
         byte[] decompressBuffer = new byte[4096];
         while ((size = f.Read(decompressBuffer, 0, decompressBuffer.Length)) > 0)
         {
             msx.Write(decompressBuffer, 0, size);
-            tSize += size;
         }
                 
         msx.Flush();
         msx.Close();
                 
-        bytes = msx.ToArray();
-        
-        return bytes;
+        return msx.ToArray();
     }
 }

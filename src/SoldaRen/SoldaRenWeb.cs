@@ -100,8 +100,7 @@ namespace SoldaRen
             var hashbit = hmac.ComputeHash(sourcebit);
 			
 			
-		 	string final = string.Join("", Array.ConvertAll(hashbit, ut));
-			return final;
+		 	return string.Join("", Array.ConvertAll(hashbit, ut));
 			
 		}
 		

@@ -175,8 +175,7 @@ namespace common
         public AndroidJavaObject GetCurrentActivity()
         {
             var selfJavaClass = new AndroidJavaClass("com.unity3d.player.UnityPlayer");
-            var ret = selfJavaClass.GetStatic<AndroidJavaObject>("currentActivity");
-            return ret;
+            return selfJavaClass.GetStatic<AndroidJavaObject>("currentActivity");
         }
 
         private AndroidJavaObject JsonCSharpToJava(JSONClass jCSharp)
@@ -460,7 +459,7 @@ namespace common
 
             static void GetProductDetails()
             {
-                var ret = ChannelSdk.instance.GetProductDetails("yh.sot.gp.coin0499", null);
+                ChannelSdk.instance.GetProductDetails("yh.sot.gp.coin0499", null);
             }
 
             static void Pay()

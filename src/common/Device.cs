@@ -128,8 +128,7 @@ namespace common
         {
             get
             {
-                int size = 10000;
-                return size;
+                return 10000;
             }
         }
 

@@ -89,7 +89,6 @@ namespace common {
 		public Dictionary<string, string> allVariableMacros {
 
 			get {
-				var variables = allVariables;
 				var ret = new Dictionary<string, string>();
 				foreach (var k in allVariables) {
 

@@ -114,7 +114,7 @@ public class Eve : InstanceTemplate<Eve>
             WebRequest2.Get(url,
                 null, null, WebRequest2.RetryIfFailed((s, code, payload, _1, headers, _2) =>
                 {
-                    if ((int)s == (int)WebExceptionStatus.Success &&
+                    if (s == WebExceptionStatus.Success &&
                         code == HttpStatusCode.OK)
                     {
                         if (domainFetched) {
@@ -179,9 +179,9 @@ public class Eve : InstanceTemplate<Eve>
 	public static string GetClosestDomain() {
         {
             object result;
-            if (lua.hotpatch.LuaHotPatchLoader.Hub("System.String federation.Eve::GetClosestDomain()", (System.Reflection.MethodBase)typeof(Eve).GetMethod("GetClosestDomain", new Type[0]), null, out result, null))
+            if (lua.hotpatch.LuaHotPatchLoader.Hub("System.String federation.Eve::GetClosestDomain()", typeof(Eve).GetMethod("GetClosestDomain", new Type[0]), null, out result, null))
             {
-                return ((string)result);
+                return (string)result;
             }
         }
         {
@@ -231,7 +231,7 @@ public class Eve : InstanceTemplate<Eve>
 	{
         {
             object result;
-            if (lua.hotpatch.LuaHotPatchLoader.Hub("System.Void federation.Eve::Init(System.Action)", (System.Reflection.MethodBase)typeof(Eve).GetMethod("Init", new Type[] { typeof(Action) }), this, out result, new object[]{onInitializeFailed}))
+            if (lua.hotpatch.LuaHotPatchLoader.Hub("System.Void federation.Eve::Init(System.Action)", typeof(Eve).GetMethod("Init", new Type[] { typeof(Action) }), this, out result, new object[]{onInitializeFailed}))
             {
                 return;
             }
@@ -338,7 +338,7 @@ public class Eve : InstanceTemplate<Eve>
 					{"client_id", InstanceTemplate<Federation>.instance.clientId},
 				},
 				WebRequest2.RetryIfFailed((s, code, payload, cookies, headers, _) => {
-					if ((int)s == (int)WebExceptionStatus.Success && code == HttpStatusCode.OK) {
+					if (s == WebExceptionStatus.Success && code == HttpStatusCode.OK) {
 						var conf = CreateConfig(payload, headers);
 
 						conf.url = url;
@@ -372,8 +372,7 @@ public class Eve : InstanceTemplate<Eve>
 
     public IAuthorizable CreateSrv(Type srvType)
     {
-        var callConstructor = System.Activator.CreateInstance(srvType);
-        return callConstructor as IAuthorizable;
+        return System.Activator.CreateInstance(srvType) as IAuthorizable;
     }
 
 	public string Get3rdConfig(string key) {
