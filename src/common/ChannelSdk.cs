@@ -232,12 +232,12 @@ namespace common
 
         public string GetChannelLoginTypeName()
         {
-            string empty = GetSdkName().ToLower();
-            if (empty == "mol")
+            string name = GetSdkName().ToLower();
+            if (name == "mol")
             {
-                empty = string.Empty;
+                name = string.Empty;
             }
-            return empty;
+            return name;
         }
 
         private AndroidJavaObject GetSdk()

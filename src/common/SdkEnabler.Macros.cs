@@ -120,16 +120,16 @@ namespace common {
 							}
 						}
 						// last char
-						int firstDelimiter = k.Key.Length - 1;
-						if (k.Key[firstDelimiter] == '_') {
+						int lastIndex = k.Key.Length - 1;
+						if (k.Key[lastIndex] == '_') {
 							// keep '_'
 							name += "_";
-						} else if (Char.IsLower(k.Key[firstDelimiter - 1]) && Char.IsUpper(k.Key[firstDelimiter])) {
+						} else if (Char.IsLower(k.Key[lastIndex - 1]) && Char.IsUpper(k.Key[lastIndex])) {
 							// first upper cases of a word
 							name += name[name.Length - 1] == '_' ? string.Empty : "_";
-							name += k.Key[firstDelimiter];
+							name += k.Key[lastIndex];
 						} else {
-							name += k.Key[firstDelimiter];
+							name += k.Key[lastIndex];
 						}
 					}
 

@@ -160,21 +160,21 @@ namespace common
             {
                 string low = number.Substring(0, number.Length - needCut);
                 char[] hight = number.Substring(number.Length - needCut).ToCharArray();
-                bool isZero = false;
+                bool hasDecimals = false;
 
-                // Checks the leading digits after the cut (48 is '0'). If any is nonzero, decimals
+                // Checks the leading digits after the cut. If any is nonzero, decimals
                 // are appended until the result has 5 chars, truncating without rounding. For
                 // example, 1234567 gives "1.234M", 1000000 gives "1M", 123456 gives "123.4K",
                 // 1999999 gives "1.999M".
                 for (int i = 0; i < (4 - low.Length); ++i)
                 {
-                    if (hight[i] != 48)
+                    if (hight[i] != '0')
                     {
-                        isZero = true;
+                        hasDecimals = true;
                         break;
                     }
                 }
-                if (isZero)
+                if (hasDecimals)
                 {
                     low = low + ".";
                     for (int i = 0; low.Length < 5; ++i)

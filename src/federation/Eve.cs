@@ -103,12 +103,12 @@ public class Eve : InstanceTemplate<Eve>
         {
             Uri url = new Uri(u);
             Func<WebExceptionStatus, HttpStatusCode, bool> retryCondition =
-                (_1, _2) => {
+                (status, code) => {
                     if (domainFetched) {
                         return false;
                     }
 
-                    return WebRequest2.DefaultRetryCondition(_1, _2);
+                    return WebRequest2.DefaultRetryCondition(status, code);
                 };
 
             WebRequest2.Get(url,
