@@ -91,10 +91,10 @@ public class DlcHttpDownloader : DlcDownloader
                 {
                     chunkStream = new FileStream(chunkPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
                     // 1MB
-                    byte[] block = new byte[1024 * 1024];
+                    byte[] block = new byte[DlcConfig.kChunkSize];
                     // Ceiling division, for example 2.5 MB gives 3 blocks of 1 MB, where the last
                     // one is partial.
-                    int blockCount = (int)(totalSize / (1024 * 1024) + (totalSize % (1024 * 1024) == 0 ? 0 : 1));
+                    int blockCount = (int)(totalSize / DlcConfig.kChunkSize + (totalSize % DlcConfig.kChunkSize == 0 ? 0 : 1));
                     for (int blockId = 0; blockId < blockCount; blockId++)
                     {
                         int readBytes = chunkStream.Read(block, 0, block.Length);

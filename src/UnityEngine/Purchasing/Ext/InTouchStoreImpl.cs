@@ -64,7 +64,7 @@ namespace UnityEngine.Purchasing.Ext
 			{
 				{
 					"store",
-					"InTouch"
+					InTouchStoreImpl.name
 				},
 				{
 					"action",
@@ -109,14 +109,14 @@ namespace UnityEngine.Purchasing.Ext
 					Uri uri = null;
 					try
 					{
-						uri = new Uri(new Uri(notifyUrl), "InTouch");
+						uri = new Uri(new Uri(notifyUrl), InTouchStoreImpl.name);
 					}
 					catch
 					{
 						Debug.LogErrorFormat("InTouchStoreImpl, Notify url error, {0} {1}", new object[]
 						{
 							notifyUrl,
-							"InTouch"
+							InTouchStoreImpl.name
 						});
 						this.biller.OnPurchaseFailed(new PurchaseFailureDescription(product.storeSpecificId, PurchaseFailureReason.DuplicateTransaction, "failed to create order"));
 						return;

@@ -22,9 +22,9 @@ namespace UnityEngine.Purchasing.Ext
 
 		public override void Configure()
 		{
-			CNStoreImpl.RegisterSubStore("SubStore_AliPay", new AliPayStoreImpl());
-			CNStoreImpl.RegisterSubStore("SubStore_Wechat", new WechatStoreImpl());
-			CNStoreImpl.RegisterSubStore("SubStore_Channel", new ExtChannelStoreImpl());
+			CNStoreImpl.RegisterSubStore(AliPayStoreImpl.name, new AliPayStoreImpl());
+			CNStoreImpl.RegisterSubStore(WechatStoreImpl.name, new WechatStoreImpl());
+			CNStoreImpl.RegisterSubStore(ExtChannelStoreImpl.name, new ExtChannelStoreImpl());
 			base.RegisterStore("CNStore", new CNStoreImpl());
 		}
 	}
